@@ -1,0 +1,11 @@
+using UnityEngine;
+
+namespace PRIRETRO
+{
+    /// <summary>
+    /// Declares no members, so this component adds no behaviour of its own.
+    /// </summary>
+    public class MouseMono : MonoBehaviour
+    {
+    }
+}
