@@ -1,5 +1,4 @@
 using Architecture;
-using Architecture.Extensions;
 using Cysharp.Threading.Tasks;
 using DG.Tweening;
 using TMPro;

@@ -17,6 +17,19 @@ namespace PRIRETRO
         public List<Embed> embeds { get; set; }
     }
 
+    public class Embed
+    {
+        public string title { get; set; }
+
+        public string description { get; set; }
+
+        public Thumbnail thumbnail { get; set; }
+
+        public DiscordImage image { get; set; }
+
+        public Footer footer { get; set; }
+    }
+
     public class Thumbnail
     {
         public string url { get; set; }

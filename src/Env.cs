@@ -5,6 +5,8 @@ namespace PRIRETRO
 	/// <summary>
 	/// Global runtime flags; developer mode reads OFF until something assigns it.
 	/// </summary>
+	public static class Environment { public const DeveloperMode Releaser = DeveloperMode.OFF; }
+
 	public class Env
 	{
 		private static bool                   _devModeUserSet;

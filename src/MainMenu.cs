@@ -43,6 +43,7 @@ namespace PRIRETRO
         CancellationTokenSource cts;
 
         StatusObject savingBlocker;
+        const string MainScene = "MainScene";
         string buttonClickSound = "CGM3_Select_Button_02_2";
         [Inject] private GameManager _gameManager;
         [Inject] private SavingManager _savingManager;

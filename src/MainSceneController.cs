@@ -4,7 +4,6 @@ using Architecture;
 using Commands;
 using Cysharp.Threading.Tasks;
 using Dialogue;
-using PRIRETRO.Tools.Attributes;
 using Notifications;
 using Serialization;
 using Architecture.SceneManagement;
@@ -92,7 +91,7 @@ namespace PRIRETRO
             }
 
             // Debug keys are read only when Env.Developer is set.
-            if (Env.Developer)
+            if (Env.Developer != DeveloperMode.OFF)
             {
                 TickDevKeys();
             }

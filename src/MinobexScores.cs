@@ -9,6 +9,17 @@ using Newtonsoft.Json;
 
 namespace PRIRETRO
 {
+    public class Data1 { }
+
+    public class _4991e6d7521746aeAf3dC9174adae924 { }
+
+    public class UploadInfoData
+    {
+        public string fileId { get; set; }
+        public string fileName { get; set; }
+        public string downloadPage { get; set; }
+    }
+
     public class Contents
     {
         public _4991e6d7521746aeAf3dC9174adae924 _4991e6d7521746aeaf3dc9174adae924 { get; set; }

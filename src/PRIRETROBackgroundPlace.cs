@@ -1,3 +1,5 @@
+using Background;
+
 namespace PRIRETRO
 {
 	/// <summary>

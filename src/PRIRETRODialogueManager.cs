@@ -29,10 +29,10 @@ namespace PRIRETRO
     }
 
     /// <summary>
-    /// OFF, PUBLIC and INTERNAL are the only developer modes.
+    /// OFF, PUBLIC, INTERNAL and DEV_CONSOLE (set from the console) are the developer modes.
     /// </summary>
     public enum DeveloperMode
     {
-        OFF, PUBLIC, INTERNAL
+        OFF, PUBLIC, INTERNAL, DEV_CONSOLE
     }
 }

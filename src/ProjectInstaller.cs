@@ -15,7 +15,6 @@ using UnityEngine.Audio;
 using Architecture.SceneManagement;
 using System;
 using MessagePipe;
-using Architecture.Extensions;
 
 namespace PRIRETRO
 {

@@ -38,7 +38,7 @@ namespace PRIRETRO
 			{
 				_notificationSystem.PushNotification(new Notification()
 				                                     {
-					                                     Title = relation.RuntimeRelationData.Character.Name,
+					                                     Title = relation.RuntimeRelationData.Character.GetName(),
 					                                     Description =
 						                                     " " + (relation.RuntimeRelationData.currentLevelXp > 0 ? "Relation updated +" + relation.RuntimeRelationData.currentLevelXp : "Character discovered!")
 				                                     });

@@ -282,7 +282,7 @@ namespace PRIRETRO
             {
                 if (tab == e)
                 {
-                    if (!tab.IsSelected()) tab.SetSelected();
+                    if (!tab.IsSelected()) tab.SetSelected(true);
                 }
                 else
                 {
@@ -299,7 +299,7 @@ namespace PRIRETRO
                     // In save mode the empty "new save" slot is created after awaiting the list,
                     // and only when saving is allowed.
                     dataList = await _savingManger.GetAllCacheOrRefreshSaveFileSlotsOverFramesAsync(GroupTypeTabTitleStringToSaveType(tab.Title));
-                    if (_savingAllowed) CreateAndAddEmptySlot().BlinkAsync(blinkingTimes: 4).Forget();
+                    if (_savingAllowed) CreateAndAddEmptySlot().BlinkAsync(sec: 4).Forget();
                     break;
                 case SaveLoadUIMode.LOAD:
                     dataList = await _savingManger.GetAllCacheOrRefreshSaveFileSlotsOverFramesAsync(GroupTypeTabTitleStringToSaveType(tab.Title));

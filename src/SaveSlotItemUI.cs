@@ -57,7 +57,7 @@ namespace PRIRETRO
         /// Zero seconds leaves the blink running until the token or a later call cancels it;
         /// otherwise it is stopped after sec seconds.
         /// </summary>
-        public async UniTask BlinkAsync(int sec, CancellationToken token)
+        public async UniTask BlinkAsync(int sec = 0, CancellationToken token = default)
         {
             // A new call replaces the previous blink source, so only the latest blink's timer can
             // switch the highlight off.

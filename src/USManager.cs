@@ -9,6 +9,9 @@ namespace PRIRETRO
 {
     public partial class USManager : IInitializable
     {
+        public struct userAttributes { }
+        public struct appAttributes { }
+
         string prodEnvId = "YOUR_PRODUCTION_ENVIRONMENT_ID";
         string devEnvId = "YOUR_DEVELOPMENT_ENVIRONMENT_ID";
 
