@@ -144,9 +144,9 @@ namespace PRIRETRO
       descTMP.SetText(character.Character.GetDescription());
       characterImage.sprite = character.Character.relationsDetailsImage;
       lvlTMP.SetText($"{character.Level}");
-      // A null required XP gives a divisor of 1. Example: level 2 with 10 required gives a bar
-      // value of 0.2.
-      lvlXpSlider.value = character.Level / (float)(_relationLevelStock.GetRequiredXPAtLevel(character.Level) ?? 1);
+      // A null required XP gives a divisor of 1. Example: 2 XP into a level with 10 required
+      // gives a bar value of 0.2.
+      lvlXpSlider.value = character.currentLevelXp / (float)(_relationLevelStock.GetRequiredXPAtLevel(character.Level) ?? 1);
     }
 
     #endregion

@@ -18,12 +18,14 @@ namespace PRIRETRO
     {
         public static bool tempDebugFlag;
         
+        [Command]
         public static void SwitchToDeveloperCommand()
         {
             var newDevMode = DeveloperMode.DEV_CONSOLE;
             Env.Developer = newDevMode;
             SwitchDeveloperMode(newDevMode);
         }
+        [Command]
         public static void SwitchToDeveloperCommand(bool on)
         {
             SwitchDeveloperMode(
@@ -32,6 +34,7 @@ namespace PRIRETRO
                                     : DeveloperMode.OFF);
         }
 
+        [Command]
         public static void SwitchDeveloperMode(DeveloperMode mode)
         {
             Env.Developer = mode;
@@ -45,6 +48,7 @@ namespace PRIRETRO
         /// Queues the configured testing knot as a story payload, then loads MainScene; it returns
         /// early with a warning if any service is missing.
         /// </summary>
+        [Command]
         public static void ToTestStroy()
         {
             ThrowIfNotDev();
@@ -83,6 +87,7 @@ namespace PRIRETRO
             
         }
         
+        [Command]
         public static void ToStoryKnot(string knot)
         {
             ThrowIfNotDev();
@@ -90,9 +95,7 @@ namespace PRIRETRO
             var inkManager = GameObject.FindObjectOfType<SceneContext>()?.Container.TryResolve<InkManager>();
             ThrowIfNull(inkManager, "Did not find ink manager ");
             inkManager.currentStory.mainContentContainer.namedContent.ToList().ForEach(e=>Debug.Log(e.Key));
-            // Always throws here after printing the knot names, so the transition below never
-            // runs.
-            ThrowIfNull(null, "Did not find ink knot");
+            ThrowIfNull(inkManager.currentStory.mainContentContainer.namedContent.ContainsKey(knot) ? knot : null, "Did not find ink knot");
 
             var sceneSystem = GameObject.FindObjectOfType<SceneContext>()?.Container.TryResolve<SceneSystem>();
             ThrowIfNull(sceneSystem, "Did not find scene system");
@@ -107,6 +110,7 @@ namespace PRIRETRO
             sceneSystem.TransitionSceneAsync("MainScene").Forget();
         }
 
+        [Command]
         public static void ResetInkStory()
         {
             ThrowIfNotDev();
@@ -120,6 +124,7 @@ namespace PRIRETRO
             inkManager.currentStory.ResetState();
         }
         
+        [Command]
         public static void TempDebugFlag()
         {
             ThrowIfNotDev();
@@ -130,8 +135,7 @@ namespace PRIRETRO
         {
             if(obj == null) 
             {
-                // obj is always null at this point, so the message text is only the fixed prefix.
-                Debug.LogWarning("Object is null " + obj?.ToString());
+                Debug.LogWarning("Object is null " + message);
                 throw new Exception("Object is null Exception throw");
             }
         }
@@ -149,6 +153,7 @@ namespace PRIRETRO
         /// Speed must be positive; the value goes to every TextWriterMono currently found in the
         /// scene.
         /// </summary>
+        [Command]
         public static void TextWriterSpeed(float speed)
         {
             ThrowIfNotDev();

@@ -20,8 +20,8 @@ namespace PRIRETRO
     public static class GOFile
     {
         /// <summary>
-        /// Only used to build UploadAPIUrl. GetUploadURLServer fetches a server name but never
-        /// assigns it here, so uploads always go to this value.
+        /// Only used to build UploadAPIUrl; each upload first sets it to the server
+        /// GetUploadURLServer names.
         /// </summary>
         public static string upServerName = "store4";
 
@@ -54,9 +54,6 @@ namespace PRIRETRO
         {
             try
             {
-                // The returned server name is discarded. This call only adds a round trip, and if
-                // it throws, the content request is never sent.
-                await GetUploadURLServer();
                 var webRequest = UnityWebRequest.Get(GetContentAPIUrl(contentId));
                 var asyncRequest = webRequest.SendWebRequest();
                 await Web.AwaitAsyncOpWithProgressAsync("GetFile=" + contentId, asyncRequest, token, onProgressUpdateCallback);
@@ -249,6 +246,7 @@ namespace PRIRETRO
         {
             formData.Add(new MultipartFormDataSection("token", ApiToken));
             formData.Add(new MultipartFormDataSection("folderId", folderId));
+            upServerName = await GetUploadURLServer();
             var www = UnityWebRequest.Post(UploadAPIUrl, formData);
 
             var asyncRequest = www.SendWebRequest();

@@ -44,6 +44,7 @@ namespace PRIRETRO
 
         StatusObject savingBlocker;
         const string MainScene = "MainScene";
+        Patreon _patreon = new Patreon();
         string buttonClickSound = "CGM3_Select_Button_02_2";
         [Inject] private GameManager _gameManager;
         [Inject] private SavingManager _savingManager;
@@ -114,7 +115,7 @@ namespace PRIRETRO
 
         UniTask LoginWPatreonAsync()
         {
-            return UniTask.CompletedTask;
+            return _patreon.ConnectAsync();
         }
 
         /// <summary>

@@ -28,9 +28,9 @@ namespace PRIRETRO
 
 		void RelationUpdated(RelationUpdate relation)
 		{
-			// Characters met this frame start the meeting flow; updates that came from a save load
-			// raise no notification.
-			if(_relationsManager.ThisFrameMeetCharacters.Contains(relation.RuntimeRelationData.Character))
+			// A meeting starts the meeting flow; updates that came from a save load raise no
+			// notification.
+			if(relation.source.EqualsEx("Meet"))
 			{
 				relationCardsUI.StartMeet(relation.RuntimeRelationData.Character);
 			}
@@ -40,7 +40,7 @@ namespace PRIRETRO
 				                                     {
 					                                     Title = relation.RuntimeRelationData.Character.GetName(),
 					                                     Description =
-						                                     " " + (relation.RuntimeRelationData.currentLevelXp > 0 ? "Relation updated +" + relation.RuntimeRelationData.currentLevelXp : "Character discovered!")
+						                                     " " + (relation.RuntimeRelationData.LastTotalXpAdded > 0 ? "Relation updated +" + relation.RuntimeRelationData.LastTotalXpAdded : "Character discovered!")
 				                                     });
 			}
 		}

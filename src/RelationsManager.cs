@@ -54,7 +54,7 @@ namespace PRIRETRO
 
 		/// <summary>
 		/// The first meeting creates the relation, records the character for this frame and raises
-		/// RelationUpdated with source "Meet". Meeting an existing relation only sets Meet and
+		/// RelationUpdated with source "Meet". Meeting an already met relation only sets Meet and
 		/// raises no event.
 		/// </summary>
 		public void MeetCharacter(ICharacter character)
@@ -70,7 +70,7 @@ namespace PRIRETRO
 
 			if (relation != null)
 			{
-				alsoUpdated = true;
+				alsoUpdated = relation.Meet;
 			}
 			else
 			{
@@ -134,8 +134,8 @@ namespace PRIRETRO
 		}
 
 		/// <summary>
-		/// Adding XP creates the relation if it is missing but does not mark it met and raises no
-		/// RelationUpdated.
+		/// Adding XP creates the relation if it is missing but does not mark it met; raises
+		/// RelationUpdated with source "XP".
 		/// </summary>
 		public void AddXp(ICharacter character, int xp)
 		{
@@ -147,6 +147,7 @@ namespace PRIRETRO
 			}
 
 			relationData.AddXp(xp);
+			UpdateRelation(relationData, "XP");
 		}
 
 		[CanBeNull]
@@ -178,6 +179,7 @@ namespace PRIRETRO
 			Relations = relationDatas;
 			foreach (var relationData in Relations)
 			{
+				relationData.Init(_relationLevelStock);
 				UpdateRelation(relationData, sourceOfUpdate);
 			}
 		}

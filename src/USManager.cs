@@ -23,7 +23,7 @@ namespace PRIRETRO
 
         public void Initialize()
         {
-            InitializeRemoteConfigAsync().Forget();
+            Start().Forget();
         }
 
         async UniTask InitializeRemoteConfigAsync()
