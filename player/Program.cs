@@ -1,0 +1,13 @@
+// dotnet run --project player [-- SceneName]: typed commands from stdin, one a line (see GameRunner.Execute).
+using System;
+using Player;
+
+var piped = Console.IsInputRedirected;
+using var game = GameRunner.Start(args.Length > 0 ? args[0] : "Startup");
+string line;
+while (!game.Quit && (line = Console.ReadLine()) != null)
+{
+    if (piped) Console.WriteLine("> " + line);
+    var output = game.Execute(line);
+    if (output.Length > 0) Console.WriteLine(output);
+}

@@ -1,0 +1,44 @@
+=== Prologue ===
+Morning light spills over the cobblestones of the old town.
+Mira: Oh! You must be the new courier. I'm Mira. # Relation -i mira -m
+Mira: Tom runs the forge across the street. You'll meet him soon.
+Tom: So this is the courier everyone talks about. # Relation -i tom -m
+~ Save()
+Mira: Where will you go first?
+* [Walk to the town square] -> Square
+* [Help Mira at the bakery] -> Bakery
+* {IsQuestTaskShown("first_delivery", "find_bakery")} [Hand Mira her parcel] -> Parcel
+
+=== Square ===
+A stranger in a grey coat watches you from the fountain.
+Kellan: Hm. A new face.
+Kellan: People here call me Old Kellan. # characterNameOverride -i kellan -n Old_Kellan -m ADD
+Kellan: Remember that name. # Relation -i kellan -m
+-> Evening
+
+=== Bakery ===
+Mira: Thank you! Nobody ever offers to help. # Relation -i mira -x 15
+-> Evening
+
+=== Parcel ===
+Mira: My flour! I have waited all week for this. # Relation -i mira -x 25
+-> Evening
+
+=== Evening ===
+The sun sets behind the bell tower.
+Tom: Get some rest, courier. Tomorrow will be busy. # characterNameOverride -i kellan -m REMOVE
+To be continued... # EndScreen
+-> END
+
+=== EveningRecap ===
+Last time: your first day in town ended at sunset.
+-> END
+
+=== TestStart ===
+Testing knot.
+Mira: Meeting Mira. # Relation -i mira -m
+Mira: Some experience for Mira. # Relation -i mira -x 25
+~ Save()
+Mira: Pick one.
+* [Plain choice] -> Evening
+* {IsQuestTaskShown("first_delivery", "find_bakery")} [Quest choice] -> Parcel
