@@ -38,7 +38,7 @@ namespace Player
                 var list = new List<MemberInfo>();
                 for (var t = type; t != null && t.Namespace?.StartsWith("UnityEngine") != true && t != typeof(object); t = t.BaseType)
                     list.AddRange(t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly)
-                        .Where(f => (f.IsPublic || f.IsDefined(typeof(SerializeField))) && !f.IsNotSerialized));
+                        .Where(f => (f.IsPublic || f.IsDefined(typeof(SerializeField))) && !f.IsDefined(typeof(NonSerializedAttribute))));
                 return list;
             }
 

@@ -1,9 +1,11 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Architecture;
 using CharacterManagement;
 using Commands;
 using Cysharp.Threading.Tasks;
+using Serialization;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using Zenject;
@@ -50,6 +52,7 @@ namespace Dialogue
         [Inject] private IDialogueSettings _settings;
         [Inject(Id = "ActiveChatPlaces")] private List<IChat> _chats;
         [Inject(Id = "DefaultLastUsedChatPlaceName")] private string _chatPlace;
+        [Inject] private SavingManager _savingManager;
         [Inject] protected CommandManager CommandManager;
 
         protected InstructionWareCoordinator InstructionWareCoordinator { get; private set; }
@@ -82,6 +85,9 @@ namespace Dialogue
         public virtual void Initialize()
         {
             InstructionWareCoordinator = new InstructionWareCoordinator();
+            // Undo steps never reach back past a loaded save.
+            if (_savingManager != null)
+                _savingManager.PostStateRestore += slot => CommandManager?.CleanHistory();
         }
 
         public void Tick() => DmPassives.Tick();
@@ -90,7 +96,7 @@ namespace Dialogue
         // on the next frame, or as soon as no modifier blocks it.
         public void ContinueOnNewFrame()
         {
-            if (_inkManager.currentStory.canContinue && Chat?.GetOriginalSentence() != null)
+            if (_inkManager.currentStory.canContinue)
                 PlayerActionTagCommand.Record();
             if (_pending)
                 return;
@@ -241,6 +247,7 @@ namespace Dialogue
         internal void RestoreSnapshot(Snapshot s)
         {
             CancelPending();
+            DmPassives.AllOff();
             _inkManager.LoadJsonStoryState(s.StoryJson);
             _lastVisited = s.Knot;
             LastSpeaker = s.LastSpeaker;
@@ -256,8 +263,13 @@ namespace Dialogue
                 chat.HideSentence();
                 chat.HideSpeaker();
             }
-            // An open choice screen holds a modifier and already shows its buttons.
-            if (IsChoiceAvailable() && !ContinueBlocker.IsBlocked)
+            // Buttons on show belong to the undone moment: they go, and their view closes (its
+            // modifier with it); the restored choices, if any, are presented afresh.
+            var buttons = UnityEngine.Object.FindObjectsOfType<ChoiceButtonUI>().ToList();
+            var views = buttons.Select(b => b.GetComponentInParent<ViewMono>()).Where(v => v != null).Distinct().ToList();
+            buttons.ForEach(b => UnityEngine.Object.Destroy(b.gameObject));
+            views.ForEach(v => v.CloseInstantly());
+            if (IsChoiceAvailable())
                 ChoicePresent?.Invoke();
         }
 

@@ -33,6 +33,12 @@ namespace Dialogue
 
         public T GetOfType<T>() where T : class => _passives.OfType<T>().FirstOrDefault();
 
+        internal void AllOff()
+        {
+            foreach (var passive in _passives)
+                passive.State.Value = false;
+        }
+
         internal void Tick()
         {
             foreach (var passive in _passives)
@@ -87,21 +93,23 @@ namespace Dialogue
     public class PlayerActionTagCommand : Command
     {
         [Inject] private IDialogueManager _dialogueManager;
+        [Inject] private CommandManager _commands;
         private InkBasedDialogueManager.Snapshot _snapshot;
-        private static int _lastRecordFrame = -1;
+        private static int _lastFrame = -1;
+        private static CommandManager _lastManager;
 
-        // Records one player action a frame (a click records before it continues).
-        internal static void Record()
-        {
-            if (_lastRecordFrame != Time.frameCount)
-                Create<PlayerActionTagCommand>().Execute(true);
-        }
+        internal static void Record() => Create<PlayerActionTagCommand>().Execute(true);
 
+        // Kept only with a line on show, once a frame (a click records, then asks to continue)
+        // and not where the last one was taken (a click at open choices).
         protected override UniTask<bool> ExecuteInternal()
         {
-            _lastRecordFrame = Time.frameCount;
+            var again = _lastFrame == Time.frameCount && _lastManager == _commands;
+            _lastFrame = Time.frameCount;
+            _lastManager = _commands;
             _snapshot = (_dialogueManager as InkBasedDialogueManager)?.TakeSnapshot();
-            return UniTask.FromResult(true);
+            var previous = _commands?.History.LastOrDefault(c => c != this && c is PlayerActionTagCommand) as PlayerActionTagCommand;
+            return UniTask.FromResult(!again && _snapshot?.Sentence != null && previous?._snapshot?.StoryJson != _snapshot.StoryJson);
         }
 
         protected override void UndoInternal()

@@ -1,6 +1,5 @@
 === Prologue ===
-Morning light spills over the cobblestones of the old town.
-Mira: Oh! You must be the new courier. I'm Mira. # Relation -i mira -m
+Mira: Good morning! You must be the new courier. I'm Mira. # Relation -i mira -m
 Mira: Tom runs the forge across the street. You'll meet him soon.
 Tom: So this is the courier everyone talks about. # Relation -i tom -m
 ~ Save()
@@ -27,16 +26,15 @@ Mira: My flour! I have waited all week for this. # Relation -i mira -x 25
 === Evening ===
 The sun sets behind the bell tower.
 Tom: Get some rest, courier. Tomorrow will be busy. # characterNameOverride -i kellan -m REMOVE
-To be continued... # EndScreen
+Mira: See you tomorrow, courier! # EndScreen
 -> END
 
 === EveningRecap ===
-Last time: your first day in town ended at sunset.
+Mira: Good to see you again, courier. Yesterday ended at sunset.
 -> END
 
 === TestStart ===
-Testing knot.
-Mira: Meeting Mira. # Relation -i mira -m
+Mira: This is the testing knot. # Relation -i mira -m
 Mira: Some experience for Mira. # Relation -i mira -x 25
 ~ Save()
 Mira: Pick one.

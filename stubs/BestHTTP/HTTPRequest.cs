@@ -1,4 +1,4 @@
-// Stand-in for BestHTTP (BestHTTP): HTTPRequest over HttpClient; with env WEB_STANDIN set, requests go there with header X-Original-Host.
+// Stand-in for BestHTTP (BestHTTP): HTTPRequest over HttpClient; requests go to env WEB_STANDIN with header X-Original-Host.
 using System;
 using System.Collections.Generic;
 using System.Net.Http;
@@ -82,7 +82,7 @@ namespace BestHTTP
         }
     }
 
-    // The one HttpClient of the HTTP stand-ins here; sends to WEB_STANDIN (same path and query) when that is set.
+    // The one HttpClient of the HTTP stand-ins; sends to WEB_STANDIN (same path and query), never to the host the code names.
     internal static class WebRoute
     {
         internal static readonly HttpClient Client = new HttpClient { Timeout = Timeout.InfiniteTimeSpan };
@@ -90,7 +90,7 @@ namespace BestHTTP
         internal static HttpRequestMessage Request(HttpMethod method, Uri uri)
         {
             var standIn = Environment.GetEnvironmentVariable("WEB_STANDIN");
-            if (string.IsNullOrEmpty(standIn)) return new HttpRequestMessage(method, uri);
+            if (string.IsNullOrEmpty(standIn)) throw new HttpRequestException("no web stand-in set (WEB_STANDIN) for " + uri.Host);
             var message = new HttpRequestMessage(method, new Uri(new Uri(standIn), uri.PathAndQuery));
             message.Headers.TryAddWithoutValidation("X-Original-Host", uri.Host);
             return message;

@@ -1,5 +1,5 @@
 // Stand-in for Unity's UnityWebRequest family (UnityEngine.Networking): real HTTP through one HttpClient;
-// with env WEB_STANDIN set, every request goes there (same path and query, header X-Original-Host = the named host).
+// every request goes to env WEB_STANDIN (same path and query, header X-Original-Host = the named host).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -14,7 +14,6 @@ namespace UnityEngine.Networking
     {
         public enum Result { InProgress, Success, ConnectionError, ProtocolError, DataProcessingError }
 
-        static readonly HttpClient Http = new HttpClient();
         readonly List<KeyValuePair<string, string>> _headers = new List<KeyValuePair<string, string>>();
         UnityWebRequestAsyncOperation _op;
 
@@ -81,13 +80,7 @@ namespace UnityEngine.Networking
             try
             {
                 var target = new Uri(url);
-                var message = new HttpRequestMessage(new HttpMethod(method), target);
-                string standIn = Environment.GetEnvironmentVariable("WEB_STANDIN");
-                if (!string.IsNullOrEmpty(standIn))
-                {
-                    message.RequestUri = new Uri(new Uri(standIn), target.PathAndQuery);
-                    message.Headers.TryAddWithoutValidation("X-Original-Host", target.Host);
-                }
+                var message = BestHTTP.WebRoute.Request(new HttpMethod(method), target);
                 if (uploadHandler != null)
                 {
                     message.Content = new ByteArrayContent(uploadHandler.data ?? new byte[0]);
@@ -100,7 +93,7 @@ namespace UnityEngine.Networking
                     message.Content.Headers.Remove(h.Key);
                     message.Content.Headers.TryAddWithoutValidation(h.Key, h.Value);
                 }
-                using var response = await Http.SendAsync(message).ConfigureAwait(false);
+                using var response = await BestHTTP.WebRoute.Client.SendAsync(message).ConfigureAwait(false);
                 var bytes = await response.Content.ReadAsByteArrayAsync().ConfigureAwait(false);
                 long code = (long)response.StatusCode;
                 return response.IsSuccessStatusCode
