@@ -75,14 +75,7 @@ namespace Player
         public static ViewMono View(string name, Object parent, bool open = false) => Go(name, parent).Add<ViewMono>(("startOpened", open));
 
         // Blank placeholder art: a named sprite on a 1x1 texture.
-        public static Sprite Art(string name)
-        {
-            var tex = new Texture2D(1, 1) { name = name };
-            var s = Sprite.Create(tex, new Rect(0, 0, 1, 1), new Vector2(0.5f, 0.5f));
-            s.name = name;
-            return s;
-        }
-
+        public static Sprite Art(string name) => Sprite.Create(new Texture2D(1, 1) { name = name }, new Rect(0, 0, 1, 1), new Vector2(0.5f, 0.5f));
     }
 
     public class PersistentCall : MonoBehaviour

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using Commands;
 using Ink.Runtime;
 using UnityEngine;
 using Zenject;

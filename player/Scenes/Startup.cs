@@ -9,7 +9,7 @@ namespace Player.Scenes
     {
         static readonly (string name, string text)[] Splashes =
         {
-            ("SplashLogo", "PRIRETRO"),
+            ("SplashLogo", "Logo"),
             ("SplashNotice", "All characters are fictional and adults. Thank you for playing!"),
         };
 
