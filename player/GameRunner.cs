@@ -11,6 +11,7 @@ using QFSW.QC;
 using TMPro;
 using UnityEngine;
 using UnityEngine.InputSystem;
+using UnityEngine.Networking;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 using Object = UnityEngine.Object;
@@ -25,6 +26,8 @@ namespace Player
         {
             PlayerLoopHost.Reset();
             PlayerLoopHost.Install();
+            // The machine's browser: an opened page is fetched through the web stand-in, redirects followed (sign-in: to the loopback port).
+            Application.urlOpened += url => { if (url.StartsWith("http")) UnityWebRequest.Get(url).SendWebRequest(); };
             Application.SetVersion(Data.Read("version.txt").Trim());
             Scenes.Project.Build();
             SceneManager.RegisterSceneBuilder("Startup", Scenes.Startup.Build);
@@ -84,6 +87,14 @@ namespace Player
             var console = Object.FindObjectOfType<QuantumConsole>();
             if (console == null || !console.IsActive) throw new InvalidOperationException("the console is not open");
             console.InvokeCommand(text);
+        }
+
+        // Types text into a shown input field, by its GameObject name.
+        public bool Type(string field, string text)
+        {
+            var input = Hierarchy().Where(Shown).Select(g => g.GetComponent<InputField>()).FirstOrDefault(i => i != null && i.name == field);
+            if (input != null) input.text = text;
+            return input != null;
         }
 
         // Live objects in hierarchy order (roots in creation order, children in sibling order).
@@ -146,6 +157,8 @@ namespace Player
                 if (!string.IsNullOrWhiteSpace(text)) lines.Add("  " + g.name + ": " + Plain(text));
                 var sprite = g.GetComponent<Image>()?.sprite;
                 if (sprite != null) lines.Add("  " + g.name + " (image): " + sprite.name);
+                var bar = g.GetComponent<Slider>();
+                if (bar != null) lines.Add("  " + g.name + " (bar): " + bar.value.ToString("0.##", CultureInfo.InvariantCulture));
             }
             lines.AddRange(Scenes.Project.Status());
             return string.Join("\n", lines);
@@ -163,10 +176,11 @@ namespace Player
                     case "key": Key(arg); break;
                     case "click": if (!Click(arg)) return "no button " + arg; break;
                     case "console": Console(arg); break;
+                    case "type": var f = arg.Split(' ', 2); if (!Type(f[0], f.Length > 1 ? f[1] : "")) return "no field " + f[0]; break;
                     case "wait": Wait(float.Parse(arg, CultureInfo.InvariantCulture)); return "";
                     case "screen": return Screen();
                     case "quit": Application.Quit(); return "";
-                    default: return "commands: key NAME, click NAME, console TEXT, wait SECONDS, screen, quit";
+                    default: return "commands: key NAME, click NAME, console TEXT, type FIELD TEXT, wait SECONDS, screen, quit";
                 }
             }
             catch (Exception e)

@@ -11,3 +11,5 @@ while (!game.Quit && (line = Console.ReadLine()) != null)
     var output = game.Execute(line);
     if (output.Length > 0) Console.WriteLine(output);
 }
+// The run ends as a built game's process does, even while a thread still waits (the sign-in listener on its port).
+Environment.Exit(0);

@@ -15,13 +15,14 @@ namespace PRIRETRO
 
         public JToken CaptureAsJToken()
         {
-            // The sentence is used without a null check, so capturing with no sentence on screen
-            // throws.
+            // No sentence on screen (before the first line) saves an empty object; a line without
+            // a speaker saves a null speaker id.
             var dialogueSentenceNotNull = _chatPlaceSaveMono.GetOriginalSentence();
+            if (dialogueSentenceNotNull == null) return new JObject();
             
             return new JObject
             {
-                new JProperty("chatSpeakerId", dialogueSentenceNotNull.GetSource().GetID()),
+                new JProperty("chatSpeakerId", dialogueSentenceNotNull.GetSource()?.GetID()),
                 new JProperty("chatSentenceType", dialogueSentenceNotNull.GetType().Name),
                 new JProperty("chatDialogueLine", dialogueSentenceNotNull.GetInitialText())
             };

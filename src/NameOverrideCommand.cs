@@ -2,6 +2,7 @@ using CharacterManagement;
 using Commands;
 using Cysharp.Threading.Tasks;
 using Architecture;
+using System.Linq;
 using Zenject;
 
 namespace PRIRETRO
@@ -15,6 +16,8 @@ namespace PRIRETRO
         private string _newNameOverride;
         private NameOverrideMode _mode;
         private string _characterNaming;
+        private ICharacter _character;
+        private string _previousName;
 
         /// <summary>
         /// Stores the arguments for a later Execute and returns this so creation, supply and
@@ -36,6 +39,8 @@ namespace PRIRETRO
             {
                 return UniTask.FromResult(true);
             }
+            _character = character;
+            _previousName = _characterManager.CharacterNameOverrides.FirstOrDefault(o => o._character?.GetID() == character.GetID())?.newName;
             
             // Any mode other than ADD or REMOVE changes nothing. REMOVE ignores the new name.
             if (_mode == NameOverrideMode.ADD)
@@ -51,10 +56,12 @@ namespace PRIRETRO
         }
 
         /// <summary>
-        /// Undo does nothing, so reverting this command leaves the override in place.
+        /// Undo puts back the override the character had before (none: removed).
         /// </summary>
         protected override void UndoInternal()
         {
+            if (_previousName != null) _characterManager.AddNameOverride(_character, _previousName);
+            else if (_character != null) _characterManager.RemoveNameOverride(_character);
         }
     }
 }

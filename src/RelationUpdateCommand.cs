@@ -1,3 +1,4 @@
+using CharacterManagement;
 using Commands;
 using Cysharp.Threading.Tasks;
 using Zenject;
@@ -7,6 +8,10 @@ namespace PRIRETRO
     public class RelationUpdateCommand : Command
     {
         [Inject] RelationsManager _relationsManager;
+        [Inject] ICharacterManager _characterManager;
+        private RuntimeRelationData _relation;
+        private int _level, _levelXp;
+        private bool _met;
 
         string _characterNaming;
         private bool _meet;
@@ -21,6 +26,11 @@ namespace PRIRETRO
         }
         protected override UniTask<bool> ExecuteInternal()
         {
+            // The relation as it was, for undo.
+            var character = _characterManager.GetCharacterDefinedInGameByIdOrNameOrAlias(_characterNaming);
+            _relation = character == null ? null : _relationsManager.GetOrInitRelationByCharacter(character);
+            if (_relation != null) (_level, _levelXp, _met) = (_relation.Level, _relation.currentLevelXp, _relation.Meet);
+
             // Meeting happens before XP is added, so a single tag can both introduce a character
             // and grant XP.
             if (_meet)
@@ -38,10 +48,11 @@ namespace PRIRETRO
         }
 
         /// <summary>
-        /// Undo does nothing; relation changes are not rolled back.
+        /// Undo puts back the level, XP and meeting the relation had before.
         /// </summary>
         protected override void UndoInternal()
         {
+            if (_relation != null) (_relation.Level, _relation.currentLevelXp, _relation.Meet) = (_level, _levelXp, _met);
         }
     }
 }

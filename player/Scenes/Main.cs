@@ -80,10 +80,10 @@ namespace Player.Scenes
             B.Btn("Menu", bar, "Menu", controller.ToMainMenu);
 
             var corner = B.View("TopRightButtons", canvas, true);
-            var extender = B.View("ExtenderView", corner, true);
+            var extender = B.View("ExtenderView", corner);
             var content = B.View("ButtonsContent", corner);
             var top = corner.gameObject.AddComponent<TopRightButtons>();
-            B.Btn("Extender", extender, "...", top.ExtenderClick);
+            B.Btn("Extender", corner, "...", top.ExtenderClick);
             ViewMono Corner(string name, Action onClick)
             {
                 var view = B.View(name + "ButtonView", content, true);
@@ -112,11 +112,11 @@ namespace Player.Scenes
             list.Add<NotificationView>(("m_ListEntryTemplate", new VisualTreeAsset { name = "NotificationEntry", build = e => e.Add(new Label { name = "title" }) }));
 
             var savables = B.Go("Savables");
+            savables.AddComponent<NameOverrideSaveHandlerMono>(); // restored first: the chat line's speaker shows the restored name
             savables.AddComponent<AudioSaveHandlerMono>();
             savables.Add<BackgroundPlaceSaveMono>(("backgroundControllerMono", background));
             savables.Add<ChatPlaceSaveMono>(("_chatPlaceSaveMono", chatUI));
             savables.Add<MainSceneSaveHandlerMono>(("_mainSceneController", controller));
-            savables.AddComponent<NameOverrideSaveHandlerMono>();
             savables.AddComponent<QuestsSaveHandlerMono>();
             savables.AddComponent<RelationsSaveHandlerMono>();
 
@@ -143,8 +143,9 @@ namespace Player.Scenes
         static CharacterCardItemUI CardPrefab()
         {
             var go = GameObject.CreatePrefab("Card");
+            go.AddComponent<Button>();
             var wrapper = B.Go("Wrapper", go);
-            return go.Add<CharacterCardItemUI>(("wrapper", wrapper.transform), ("Button", go.AddComponent<Button>()),
+            return go.Add<CharacterCardItemUI>(("wrapper", wrapper.transform), ("Button", wrapper.AddComponent<Button>()),
                 ("CharacterNameTMP", B.Text("CardName", wrapper)), ("characterImage", B.Img("Portrait", wrapper)), ("LockImage", B.Img("Lock", wrapper, "card_lock")));
         }
 

@@ -40,3 +40,15 @@ Mira: Some experience for Mira. # Relation -i mira -x 25
 Mira: Pick one.
 * [Plain choice] -> Evening
 * {IsQuestTaskShown("first_delivery", "find_bakery")} [Quest choice] -> Parcel
+
+=== QuestChecks ===
+Mira: What about your tasks?
+* {IsQuestTaskShown("first_delivery", "find_bakery")} [Bakery task shown] -> Evening
+* {IsQuestTaskShown("first_delivery", "pay_courier")} [Payment task shown] -> Evening
+* {IsTaskSecret("first_delivery", "pay_courier")} [Payment task secret] -> Evening
+* {IsQuestTaskState("first_delivery", "find_bakery", "INCOMPLETE")} [Bakery task incomplete] -> Evening
+* {IsQuestTaskState("first_delivery", "find_bakery", "COMPLETED")} [Bakery task completed] -> Evening
+* {IsQuestTaskShown("lost_quest", "find_bakery")} [Unknown quest shown] -> Evening
+* {IsTaskSecret("first_delivery", "lost_task")} [Unknown task secret] -> Evening
+* {IsQuestTaskState("first_delivery", "find_bakery", "LOST")} [Unknown state] -> Evening
+* [Leave] -> Evening

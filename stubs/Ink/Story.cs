@@ -147,6 +147,7 @@ namespace Ink.Runtime
         }
 
         // Steps over tags, calls and diverts; stops at a text line (taken when take is set), at choices, or at the end.
+        // Looking ahead (take unset) it also stops at a call: externals are not lookahead-safe, so it runs on the next Continue, as in ink.
         Line Run(bool take)
         {
             while (!ended)
@@ -154,7 +155,7 @@ namespace Ink.Runtime
                 var lines = Knot.lines;
                 if (pos >= lines.Count) { ended = true; break; }
                 var line = lines[pos];
-                if (line.kind == 't')
+                if (line.kind == 't' || (line.kind == '~' && !take))
                 {
                     if (!take) return null;
                     pos++;
