@@ -122,7 +122,7 @@ namespace Tests
             Assert.Contains(", Skip, Auto,", screen);
             game.Key("A");
             Assert.Contains("Auto [on]", game.Screen());
-            game.Key("2");
+            game.Click("Choice(Clone)#2");
             game.Wait(3.5f);
             Assert.Contains("Line: The sun sets", game.Screen());
             // The XP of the undone pick was taken back: 15 once is level 2, twice would be 3.

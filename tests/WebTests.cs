@@ -196,8 +196,9 @@ namespace Tests
             Assert.Contains("BugReportForm\n", game.Screen());
             game.Type("ReportText", "The door sticks");
             game.Click("SendReport");
+            var manager = ProjectContext.Instance.Container.Resolve<USDiagnosticManager>();
+            Assert.True(Until(() => !manager.IsSubmitting()));
             var reports = Path.Combine(_web.Folder, "reports", "local");
-            Assert.True(Until(() => Directory.Exists(reports)));
             var report = JObject.Parse(File.ReadAllText(Directory.GetFiles(reports).Single()));
             Assert.Equal("The door sticks", (string)report["Summary"]);
             Assert.Contains(report["Fields"], f => (string)f["Name"] == "Category" && (string)f["Value"] == "bug");
@@ -206,7 +207,7 @@ namespace Tests
             game.Type("ReportText", "never mind");
             game.Click("CancelReport");
             game.Wait(1f);
-            Assert.Null(ProjectContext.Instance.Container.Resolve<USDiagnosticManager>().CurrentUserReport);
+            Assert.Null(manager.CurrentUserReport);
             Assert.Single(Directory.GetFiles(reports));
         }
 
