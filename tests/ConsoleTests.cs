@@ -32,10 +32,9 @@ namespace Tests
 
         GameRunner Start(string scene, DeveloperMode mode = DeveloperMode.OFF, bool cheat = false)
         {
-            System.Environment.SetEnvironmentVariable("PERSISTENT_DATA_PATH", Directory.CreateTempSubdirectory().FullName);
             Env.Developer = mode;
             Env.CheatMode = cheat;
-            var game = GameRunner.Start(scene);
+            var game = Play.Start(scene);
             Object.FindObjectOfType<QuantumConsole>().OnLog += l => logs.Add(l.Text);
             return game;
         }
@@ -244,7 +243,7 @@ namespace Tests
             var end = DateTime.Now.AddSeconds(20);
             while (!logs.Any(l => l.StartsWith("RemoteConfigService")) && DateTime.Now < end) game.Wait(0.1f);
             Assert.Equal(config, (string)RemoteConfigService.Instance.appConfig.config["main"]);
-            ProjectContext.Instance.Container.Resolve<PRIRETROLogger>().Log("logger line");
+            Play.Get<PRIRETROLogger>().Log("logger line");
             game.Frames(2);
             Assert.Equal(prints, logs.Contains("logger line"));
         }

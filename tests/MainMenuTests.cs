@@ -13,13 +13,6 @@ namespace Tests
 {
     public class MainMenuTests
     {
-        static string NewFolder()
-        {
-            var path = Path.Combine(Path.GetTempPath(), "mainmenu-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(path);
-            return path;
-        }
-
         static void WriteRecord(string folder, string json)
         {
             var file = Path.Combine(folder, "jsonBlob", Web.PRIRETROJsonFileContentId + ".json");
@@ -39,8 +32,7 @@ namespace Tests
         [Fact]
         public void Menu_plays_its_music_shows_the_version_and_opens_screens_and_links_with_the_click_sound()
         {
-            Environment.SetEnvironmentVariable("PERSISTENT_DATA_PATH", NewFolder());
-            using var game = GameRunner.Start("MainMenu");
+            using var game = Play.Start("MainMenu");
             var urls = new List<string>();
             Application.urlOpened += urls.Add;
             game.Wait(0.5f);
@@ -70,7 +62,7 @@ namespace Tests
         [Fact]
         public void Update_check_reads_the_version_record_and_shows_the_popup_only_when_newer_or_says_offline()
         {
-            var folder = NewFolder();
+            var folder = Directory.CreateTempSubdirectory().FullName;
             using var web = WebStandIn.Server.Start(0, folder);
             var before = Environment.GetEnvironmentVariable("WEB_STANDIN");
             Environment.SetEnvironmentVariable("WEB_STANDIN", web.Url);
@@ -108,9 +100,8 @@ namespace Tests
         [Fact]
         public void Menu_button_turns_auto_off_and_returns_to_the_menu_unless_a_quick_load_is_running()
         {
-            var saves = NewFolder();
-            Environment.SetEnvironmentVariable("PERSISTENT_DATA_PATH", saves);
-            using var game = GameRunner.Start("MainMenu");
+            var saves = Directory.CreateTempSubdirectory().FullName;
+            using var game = Play.Start("MainMenu", saves);
             game.Click("NewGame");
             game.Wait(2f);
             game.Key("A");
@@ -150,7 +141,7 @@ namespace Tests
         [InlineData("{\"version\":\"0.0.1\",\"downloadLinks\":[]}", true)]
         public void A_missing_or_unreadable_version_record_counts_as_not_up_to_date(string record, bool expected)
         {
-            var folder = NewFolder();
+            var folder = Directory.CreateTempSubdirectory().FullName;
             WriteRecord(folder, record);
             using var web = WebStandIn.Server.Start(0, folder);
             var before = Environment.GetEnvironmentVariable("WEB_STANDIN");

@@ -11,27 +11,20 @@ using PRIRETRO;
 using Questing;
 using UnityEngine;
 using UnityEngine.UIElements;
-using Zenject;
 using Xunit;
+using static Tests.Play;
 
 namespace Tests
 {
     public class QuestMapNoticeTests
     {
-        static T Get<T>() => ProjectContext.Instance.Container.Resolve<T>();
-
-        static GameRunner StartMain()
-        {
-            System.Environment.SetEnvironmentVariable("PERSISTENT_DATA_PATH", Directory.CreateTempSubdirectory().FullName);
-            return GameRunner.Start("MainScene");
-        }
 
         static int Count(string screen, string text) => Regex.Matches(screen, Regex.Escape(text)).Count;
 
         [Fact]
         public void Quests_window_lists_quests_and_a_quest_update_gives_one_notice_per_title_that_opens_it()
         {
-            using var game = StartMain();
+            using var game = Start("MainScene");
             game.Key("L");
             game.Wait(0.5f);
             Assert.Contains("QuestList: First delivery [INCOMPLETE]\n      - Find the bakery [INCOMPLETE]", game.Screen());
@@ -53,7 +46,7 @@ namespace Tests
         [Fact]
         public void Story_quest_functions_answer_from_the_quest_state_and_false_for_unknown_names()
         {
-            using var game = StartMain();
+            using var game = Start("MainScene");
             void ToChecks()
             {
                 Get<SceneSystem>().TransitionSceneAsync("MainScene", payload: new StoryPayload("QuestChecks")).Forget();
@@ -74,7 +67,7 @@ namespace Tests
         [Fact]
         public void Corner_panel_switches_windows_and_map_places_show_their_lock_hover_and_answer_clicks()
         {
-            using var game = StartMain();
+            using var game = Start("MainScene");
             Assert.False(game.Click("Map"));
             game.Click("Extender");
             game.Wait(0.5f);
@@ -114,7 +107,7 @@ namespace Tests
         [Fact]
         public void Notices_show_in_their_place_for_their_time_refresh_and_run_their_click()
         {
-            using var game = StartMain();
+            using var game = Start("MainScene");
             game.Key("F5");
             Assert.Contains("notice [rightSide]: Save", game.Screen());
 
@@ -159,7 +152,7 @@ namespace Tests
         [Fact]
         public void Quest_notices_drop_a_duplicate_title_within_one_flush_only()
         {
-            using var game = StartMain();
+            using var game = Start("MainScene");
             var quests = Get<QuestManager>();
             quests.SetAllRuntimeQuests(new List<TaskRuntime> { new() { Id = "a", Title = "Same" }, new() { Id = "b", Title = "Same" }, new() { Id = "c", Title = "Other" } });
             game.Frames(4);

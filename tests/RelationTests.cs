@@ -7,7 +7,7 @@ using Player;
 using PRIRETRO;
 using UnityEngine;
 using Xunit;
-using Zenject;
+using static Tests.Play;
 using Object = UnityEngine.Object;
 
 namespace Tests
@@ -17,8 +17,7 @@ namespace Tests
         // A new game from the menu, saving into a fresh folder (the prologue saves).
         static GameRunner NewGame()
         {
-            System.Environment.SetEnvironmentVariable("PERSISTENT_DATA_PATH", Path.Combine(Path.GetTempPath(), "rel-" + Guid.NewGuid()));
-            var game = GameRunner.Start("MainMenu");
+            var game = Start("MainMenu");
             game.Click("NewGame");
             return game;
         }
@@ -42,7 +41,6 @@ namespace Tests
             Next(game);
         }
 
-        static T Resolve<T>() => ProjectContext.Instance.Container.Resolve<T>();
 
         [Fact]
         public void Meeting_card_reveals_the_character_and_xp_levels_it_up_in_the_relations_window()
@@ -162,7 +160,7 @@ namespace Tests
         public void A_relation_is_found_by_id_in_any_case_and_met_once()
         {
             using var game = GameRunner.Start("MainMenu");
-            var relations = Resolve<RelationsManager>();
+            var relations = Get<RelationsManager>();
             var updates = new List<string>();
             relations.RelationUpdated += u => updates.Add(u.RuntimeRelationData.Character.GetID() + " " + u.source);
             relations.AddXp("tom", 5);
@@ -176,8 +174,8 @@ namespace Tests
         public void Restored_relations_level_up_from_the_level_table()
         {
             using var game = GameRunner.Start("MainMenu");
-            var relations = Resolve<RelationsManager>();
-            var mira = (PriretroCharacterLibraryEntry)Resolve<ICharacterManager>().GetCharacterDefinedInGameByIdOrNameOrAlias("mira");
+            var relations = Get<RelationsManager>();
+            var mira = (PriretroCharacterLibraryEntry)Get<ICharacterManager>().GetCharacterDefinedInGameByIdOrNameOrAlias("mira");
             relations.SetAllRelations(new List<RuntimeRelationData> { new() { Character = mira, Level = 1, Meet = true } }, "SAVE");
             relations.AddXp("mira", 15);
             Assert.Equal((2, 5), (relations.GetAllRelations()[0].Level, relations.GetAllRelations()[0].currentLevelXp));
@@ -190,10 +188,10 @@ namespace Tests
         public void Name_override_tag_adds_with_spaces_or_removes(string mode, string shown)
         {
             using var game = GameRunner.Start("MainMenu");
-            var ware = new NameOverrideWare(Resolve<CommandManager>());
+            var ware = new NameOverrideWare(Get<CommandManager>());
             ware.Run(new NameOverrideVerbOption { Id = "kellan", NewName = "Someone", Mode = "ADD" }, "");
             ware.Run(new NameOverrideVerbOption { Id = "kellan", NewName = "Old_Kellan", Mode = mode }, "");
-            Assert.Equal(shown, Resolve<ICharacterManager>().GetCharacterDefinedInGameByIdOrNameOrAlias("kellan").GetName());
+            Assert.Equal(shown, Get<ICharacterManager>().GetCharacterDefinedInGameByIdOrNameOrAlias("kellan").GetName());
         }
     }
 }

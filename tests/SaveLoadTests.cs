@@ -12,22 +12,15 @@ using PRIRETRO;
 using Questing;
 using UnityEngine;
 using Xunit;
-using Zenject;
+using static Tests.Play;
 
 namespace Tests
 {
     public class SaveLoadTests
     {
-        static T Get<T>() => ProjectContext.Instance.Container.Resolve<T>();
         static T Find<T>() where T : UnityEngine.Object => UnityEngine.Object.FindObjectOfType<T>();
         static string Saves => Path.Combine(Application.persistentDataPath, "Saves");
         static string[] Files(string type) => Directory.Exists(Saves) ? Directory.GetFiles(Saves, "*-" + type + ".json") : Array.Empty<string>();
-
-        static GameRunner Start(string scene, string folder = null)
-        {
-            System.Environment.SetEnvironmentVariable("PERSISTENT_DATA_PATH", folder ?? Directory.CreateTempSubdirectory().FullName);
-            return GameRunner.Start(scene);
-        }
 
         static void Next(GameRunner game, int lines = 1)
         {

@@ -5,7 +5,7 @@ using Player;
 using PRIRETRO;
 using Questing;
 using Xunit;
-using Zenject;
+using static Tests.Play;
 using Object = UnityEngine.Object;
 
 namespace Tests
@@ -15,8 +15,7 @@ namespace Tests
         // New game from the menu (the prologue saves: a fresh folder each run), first line typed out.
         static GameRunner NewGame()
         {
-            System.Environment.SetEnvironmentVariable("PERSISTENT_DATA_PATH", Directory.CreateTempSubdirectory().FullName);
-            var game = GameRunner.Start("MainMenu");
+            var game = Start("MainMenu");
             game.Click("NewGame");
             game.Wait(3f);
             return game;
@@ -34,7 +33,6 @@ namespace Tests
             for (var i = 0; i < 3; i++) Next(game);
         }
 
-        static T Get<T>() => ProjectContext.Instance.Container.Resolve<T>();
 
         static readonly string[] Dialogue = { "ClickPlace", "BottomChat", "ChoiceLayer", "HistoryWindow", "BottomButtons", "TopRightButtons" };
 
@@ -192,10 +190,9 @@ namespace Tests
         [Fact]
         public void The_mode_is_VN_only_once_the_story_is_entered()
         {
-            using var game = GameRunner.Start("MainMenu");
+            using var game = Start("MainMenu");
             var manager = Get<GameManager>();
             Assert.False(manager.IsCurrentMode("VN"));
-            System.Environment.SetEnvironmentVariable("PERSISTENT_DATA_PATH", Directory.CreateTempSubdirectory().FullName);
             game.Click("NewGame");
             game.Wait(1f);
             Assert.True(manager.IsCurrentMode("VN"));
