@@ -129,20 +129,13 @@ namespace Ink.Runtime
             currentText = "";
             currentTags = new List<string>();
             var line = Run(true);
-            if (line != null)
-            {
-                currentText = line.text + "\n";
-                currentTags.AddRange(pendingTags);
-                currentTags.AddRange(line.tags);
-                pendingTags.Clear();
-                if (line.target != null) Divert(line.target);
-                Run(false);
-            }
-            else
-            {
-                currentTags.AddRange(pendingTags);
-                pendingTags.Clear();
-            }
+            currentTags.AddRange(pendingTags);
+            pendingTags.Clear();
+            if (line == null) return currentText;
+            currentText = line.text + "\n";
+            currentTags.AddRange(line.tags);
+            if (line.target != null) Divert(line.target);
+            Run(false);
             return currentText;
         }
 

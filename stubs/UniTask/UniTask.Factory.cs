@@ -81,7 +81,6 @@ namespace Cysharp.Threading.Tasks
         readonly UniTask _task;
         internal YieldAwaitable(UniTask task) { _task = task; }
         public UniTask.Awaiter GetAwaiter() => _task.GetAwaiter();
-        public UniTask ToUniTask() => _task;
     }
 
     // Continues on the loop thread: at once when already there, else through the loop's queue.

@@ -21,7 +21,6 @@ namespace UnityEngine
         public delegate void LogCallback(string condition, string stackTrace, LogType type);
 
         public static event LogCallback logMessageReceived;
-        public static event Action quitting;
         public static event Action<string> urlOpened;
 
         public static string version { get; private set; } = "0.0.0";
@@ -59,7 +58,6 @@ namespace UnityEngine
             quitRequested = true;
             foreach (var mb in Lifecycle.live.ToArray())
                 if (!mb.destroyed && mb.onEnabled) Lifecycle.Call(mb, "OnApplicationQuit");
-            quitting?.Invoke();
         }
 
         // Listeners hear logs on the loop thread, as in Unity; logs from other threads reach them on the next frame.
@@ -73,7 +71,6 @@ namespace UnityEngine
         {
             quitRequested = false;
             logMessageReceived = null;
-            quitting = null;
             urlOpened = null;
         }
     }

@@ -1,6 +1,5 @@
 // Stand-in for Unity's GameObject, Component, Transform and Behaviour (UnityEngine): hierarchy, activity, components.
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Reflection;
 using UnityEngine.SceneManagement;
@@ -146,7 +145,7 @@ namespace UnityEngine
         }
     }
 
-    public class Transform : Component, IEnumerable
+    public class Transform : Component
     {
         internal Transform parentTransform;
         internal readonly List<Transform> children = new();
@@ -192,7 +191,5 @@ namespace UnityEngine
             }
             Lifecycle.RefreshTree(gameObject);
         }
-
-        public IEnumerator GetEnumerator() => children.ToArray().GetEnumerator();
     }
 }

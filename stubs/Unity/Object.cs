@@ -112,7 +112,6 @@ namespace UnityEngine
             foreach (var child in src.transform.children)
             {
                 var cg = CloneTree(child.gameObject, map);
-                cg.isPrefab = false;
                 cg.transform.parentTransform = go.transform;
                 go.transform.children.Add(cg.transform);
             }
@@ -132,17 +131,26 @@ namespace UnityEngine
                 dt.localScale = st.localScale;
                 return;
             }
-            var stubs = typeof(Object).Assembly;
-            for (var t = src.GetType(); t != typeof(MonoBehaviour) && t != typeof(Behaviour) && t != typeof(Component); t = t.BaseType)
+            foreach (var f in SerializedFields(src.GetType()))
             {
-                foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-                {
-                    if (!(f.IsPublic && (f.Attributes & FieldAttributes.NotSerialized) == 0 || f.IsDefined(typeof(SerializeField)) || t.Assembly == stubs)) continue;
-                    var v = f.GetValue(src);
-                    if (v is Delegate || v != null && !(v is Object || v is UnityEventBase || v.GetType().IsValueType || (v.GetType().Attributes & TypeAttributes.Serializable) != 0)) continue;
-                    f.SetValue(dst, CopyValue(v, map));
-                }
+                var v = f.GetValue(src);
+                if (v is Delegate || v != null && !(v is Object || v is UnityEventBase || v.GetType().IsValueType || (v.GetType().Attributes & TypeAttributes.Serializable) != 0)) continue;
+                f.SetValue(dst, CopyValue(v, map));
             }
+        }
+
+        static readonly Dictionary<Type, List<FieldInfo>> serializedFields = new();
+
+        static List<FieldInfo> SerializedFields(Type type)
+        {
+            if (serializedFields.TryGetValue(type, out var list)) return list;
+            list = new List<FieldInfo>();
+            var stubs = typeof(Object).Assembly;
+            for (var t = type; t != typeof(MonoBehaviour) && t != typeof(Behaviour) && t != typeof(Component); t = t.BaseType)
+                foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                    if (f.IsPublic && (f.Attributes & FieldAttributes.NotSerialized) == 0 || f.IsDefined(typeof(SerializeField)) || t.Assembly == stubs)
+                        list.Add(f);
+            return serializedFields[type] = list;
         }
 
 #pragma warning restore SYSLIB0050

@@ -14,9 +14,8 @@ namespace UnityEngine
         static readonly List<Action> systems = new();
         static int loopThread = -1;
 
-        // Hooks for the other stand-ins of this assembly: FrameEnd runs after the clock advances (input edges are cleared there);
-        // AfterReset lets a stand-in re-register what Reset forgot.
-        internal static event Action FrameEnd, AfterReset;
+        // A hook for the other stand-ins of this assembly: AfterReset lets a stand-in re-register what Reset forgot.
+        internal static event Action AfterReset;
 
         internal static bool OnLoopThread => loopThread == -1 || Environment.CurrentManagedThreadId == loopThread;
 
@@ -49,7 +48,6 @@ namespace UnityEngine
             Time.time += DeltaTime;
             Time.unscaledTime += DeltaTime;
             Time.frameCount++;
-            FrameEnd?.Invoke();
         }
 
         public static void Reset()

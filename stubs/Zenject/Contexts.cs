@@ -20,21 +20,18 @@ namespace Zenject
 
     public class MonoInstaller<TDerived> : MonoInstaller where TDerived : MonoInstaller<TDerived> { }
 
-    // Installers: the MonoInstallers on the context's GameObject plus the ones listed in Installers (set before Awake).
+    // Installers: the MonoInstallers on the context's GameObject.
     public abstract class Context : MonoBehaviour
     {
-        List<ITickable> _tickables = new List<ITickable>();
         List<IDisposable> _disposables = new List<IDisposable>();
         Action _tick;
-
-        public IEnumerable<MonoInstaller> Installers { get; set; } = new List<MonoInstaller>();
 
         public DiContainer Container { get; private set; }
 
         protected void Install(DiContainer parent)
         {
             Container = new DiContainer(parent);
-            foreach (var installer in GetComponents<MonoInstaller>().Concat(Installers ?? Enumerable.Empty<MonoInstaller>()).Distinct().ToList())
+            foreach (var installer in GetComponents<MonoInstaller>())
             {
                 Container.Inject(installer);
                 installer.InstallBindings();
@@ -45,9 +42,9 @@ namespace Zenject
         {
             Container.ResolveNonLazy();
             _disposables = Container.ResolveLocal<IDisposable>();
-            _tickables = Container.ResolveLocal<ITickable>();
+            var tickables = Container.ResolveLocal<ITickable>();
             foreach (var initializable in Container.ResolveLocal<IInitializable>()) Try(initializable.Initialize);
-            _tick = () => { foreach (var t in _tickables.ToList()) Try(t.Tick); };
+            _tick = () => { foreach (var t in tickables) Try(t.Tick); };
             PlayerLoopHost.Register(_tick);
         }
 

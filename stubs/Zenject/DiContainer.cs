@@ -27,8 +27,6 @@ namespace Zenject
     // One fluent stage for every chain written (Bind..().To<T>().WithId(id).FromInstance(x).AsSingle().NonLazy()).
     public class ConcreteIdBinder
     {
-        enum Scope { Transient, Cached, Single }
-
         readonly DiContainer _container;
         internal readonly List<Type> Contracts;
         internal object Id;
@@ -36,9 +34,7 @@ namespace Zenject
         Type _concrete;
         bool _hasInstance;
         object _instance;
-        Scope _scope;
-        object _cached;
-        bool _built;
+        bool _single;
 
         internal ConcreteIdBinder(DiContainer container, Type concrete, IEnumerable<Type> contracts)
         {
@@ -50,9 +46,7 @@ namespace Zenject
         public ConcreteIdBinder WithId(object id) { Id = id; return this; }
         public ConcreteIdBinder To<TConcrete>() { _concrete = typeof(TConcrete); return this; }
         public ConcreteIdBinder FromInstance(object instance) { _hasInstance = true; _instance = instance; return this; }
-        public ConcreteIdBinder AsSingle() { _scope = Scope.Single; return this; }
-        public ConcreteIdBinder AsCached() { _scope = Scope.Cached; return this; }
-        public ConcreteIdBinder AsTransient() { _scope = Scope.Transient; return this; }
+        public ConcreteIdBinder AsSingle() { _single = true; return this; }
         public ConcreteIdBinder NonLazy() { IsNonLazy = true; return this; }
 
         internal bool Matches(Type contract, object id) => Contracts.Contains(contract) && Equals(Id, id);
@@ -64,13 +58,7 @@ namespace Zenject
                 _container.InjectOnce(_instance);
                 return _instance;
             }
-            if (_scope == Scope.Single) return _container.GetSingle(_concrete);
-            if (_scope == Scope.Cached)
-            {
-                if (!_built) { _built = true; _cached = _container.Instantiate(_concrete, o => _cached = o); }
-                return _cached;
-            }
-            return _container.Instantiate(_concrete);
+            return _single ? _container.GetSingle(_concrete) : _container.Instantiate(_concrete);
         }
     }
 
@@ -105,7 +93,6 @@ namespace Zenject
         // ---- resolving ----
         public T Resolve<T>() => (T)Resolve(typeof(T));
         public object Resolve(Type type) => ResolveCore(type, null, false, null);
-        public T ResolveId<T>(object id) => (T)ResolveCore(typeof(T), id, false, null);
         public T TryResolve<T>() where T : class => (T)ResolveCore(typeof(T), null, true, null);
 
         ConcreteIdBinder Find(Type type, object id)
