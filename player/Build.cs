@@ -48,6 +48,10 @@ namespace Player
 
         public static List<T> L<T>(params T[] items) => items.ToList();
 
+        public static AudioLibraryEntryReference Sound(string id) => new() { ids = L(id) };
+
+        public static TextMeshProUGUI Label(Button b) => b.GetComponent<TextMeshProUGUI>();
+
         public static TextMeshProUGUI Text(string name, Object parent, string text = "", bool active = true)
         {
             var t = Go(name, parent, active).AddComponent<TextMeshProUGUI>();
@@ -83,6 +87,10 @@ namespace Player
         public Component target;
         public string method;
 
-        void Awake() => GetComponent<Button>().onClick.AddListener(() => target.GetType().GetMethod(method).Invoke(target, null));
+        void Awake()
+        {
+            var handler = target.GetType().GetMethod(method);
+            GetComponent<Button>().onClick.AddListener(() => handler.Invoke(target, null));
+        }
     }
 }

@@ -75,7 +75,7 @@ namespace Player
         // "Name" or "Name#2" (the second shown button of that name, in hierarchy order).
         public bool Click(string gameObjectName)
         {
-            var button = ShownButtons().FirstOrDefault(b => b.label == gameObjectName).button;
+            var button = ShownButtons(ShownObjects()).FirstOrDefault(b => b.label == gameObjectName).button;
             if (button == null) return false;
             button.onClick.Invoke();
             Frames(1);
@@ -92,7 +92,7 @@ namespace Player
         // Types text into a shown input field, by its GameObject name.
         public bool Type(string field, string text)
         {
-            var input = Hierarchy().Where(Shown).Select(g => g.GetComponent<InputField>()).FirstOrDefault(i => i != null && i.name == field);
+            var input = ShownObjects().Select(g => g.GetComponent<InputField>()).FirstOrDefault(i => i != null && i.name == field);
             if (input != null) input.text = text;
             return input != null;
         }
@@ -117,16 +117,18 @@ namespace Player
             for (var t = go.transform; t != null; t = t.parent)
             {
                 var v = t.GetComponent<ViewMono>();
-                if (v != null && v.CurrentState == ViewState.Closed) return false;
+                if (v != null && !v.IsVisible) return false;
             }
             return true;
         }
 
         static bool InNotice(GameObject go) => go.GetComponentInParent<NotificationBaseView>() != null;
 
-        static List<(string label, Button button)> ShownButtons()
+        static IEnumerable<GameObject> ShownObjects() => Hierarchy().Where(Shown);
+
+        static List<(string label, Button button)> ShownButtons(IEnumerable<GameObject> shown)
         {
-            var buttons = Hierarchy().Where(Shown).Select(g => g.GetComponent<Button>()).Where(b => b != null && b.interactable).ToList();
+            var buttons = shown.Select(g => g.GetComponent<Button>()).Where(b => b != null && b.interactable).ToList();
             return buttons.Select(b =>
             {
                 var same = buttons.Where(x => x.name == b.name).ToList();
@@ -140,18 +142,19 @@ namespace Player
 
         public string Screen()
         {
-            var shown = Hierarchy().Where(Shown).ToList();
+            var shown = ShownObjects().ToList();
+            var plain = shown.Where(g => !InNotice(g)).ToList();
             var lines = new List<string> { "scene: " + SceneManager.GetActiveScene().name };
-            var views = shown.Where(g => !InNotice(g)).Select(g => g.GetComponent<ViewMono>()).Where(v => v != null)
+            var views = plain.Select(g => g.GetComponent<ViewMono>()).Where(v => v != null)
                 .Select(v => v.name + (v.CurrentState == ViewState.Opened ? "" : " (" + v.CurrentState + ")"));
             lines.Add("views: " + string.Join(", ", views));
-            lines.Add("buttons: " + string.Join(", ", ShownButtons().Select(b =>
+            lines.Add("buttons: " + string.Join(", ", ShownButtons(shown).Select(b =>
             {
                 var label = b.button.GetComponent<TMP_Text>()?.text;
                 var on = b.button.GetComponent<ToggleTextSpriteMonoUI>()?.IsOn == true;
                 return b.label + (string.IsNullOrEmpty(label) || label == b.label ? "" : " \"" + label + "\"") + (on ? " [on]" : "");
             })));
-            foreach (var g in shown.Where(g => g.GetComponent<Button>() == null && !InNotice(g)))
+            foreach (var g in plain.Where(g => g.GetComponent<Button>() == null))
             {
                 var text = g.GetComponent<TMP_Text>()?.text;
                 if (!string.IsNullOrWhiteSpace(text)) lines.Add("  " + g.name + ": " + Plain(text));

@@ -2,11 +2,11 @@ using Cysharp.Threading.Tasks;
 
 namespace PRIRETRO
 {
+	public static class Environment { public const DeveloperMode Releaser = DeveloperMode.OFF; }
+
 	/// <summary>
 	/// Global runtime flags; developer mode reads OFF until something assigns it.
 	/// </summary>
-	public static class Environment { public const DeveloperMode Releaser = DeveloperMode.OFF; }
-
 	public class Env
 	{
 		private static bool                   _devModeUserSet;

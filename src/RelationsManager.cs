@@ -53,7 +53,7 @@ namespace PRIRETRO
 		}
 
 		/// <summary>
-		/// The first meeting creates the relation, records the character for this frame and raises
+		/// The first meeting creates the relation if missing, records the character for this frame and raises
 		/// RelationUpdated with source "Meet". Meeting an already met relation only sets Meet and
 		/// raises no event.
 		/// </summary>

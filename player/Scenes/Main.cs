@@ -20,7 +20,6 @@ namespace Player.Scenes
 {
     public static class Main
     {
-        static AudioLibraryEntryReference Sound(string id) => new() { ids = B.L(id) };
 
         static WindowMono Window(string name, GameObject parent)
         {
@@ -42,12 +41,12 @@ namespace Player.Scenes
             var line = B.Text("Line", chat);
             var writer = line.gameObject.Add<TextWriterMono>(("textTMP", line));
             var chatUI = chat.gameObject.Add<ChatBaseUI>(("placeName", "bot"), ("textWriter", writer), ("speakerTMP", B.Text("Speaker", chat)));
-            var clickPlace = click.gameObject.Add<ClickPlace>(("_mainSceneController", controller), ("onClickSound", Sound("DialogueClick")), ("textWriterMono", writer));
+            var clickPlace = click.gameObject.Add<ClickPlace>(("_mainSceneController", controller), ("onClickSound", B.Sound("DialogueClick")), ("textWriterMono", writer));
             click.gameObject.AddComponent<Button>().onClick.AddListener(clickPlace.Click);
 
             var choices = B.View("ChoiceLayer", canvas);
             var choiceLayer = choices.gameObject.Add<ChoiceScreenLayer>(("viewMono", choices), ("choiceButtonPrefab", ChoicePrefab()),
-                ("content", B.Go("Choices", choices).Add<VerticalLayoutGroup>().transform), ("soundOnChosing", Sound("ChoiceClick")));
+                ("content", B.Go("Choices", choices).Add<VerticalLayoutGroup>().transform), ("soundOnChosing", B.Sound("ChoiceClick")));
 
             var history = Window("HistoryWindow", canvas);
             var historyUI = history.gameObject.Add<HistoryChatUIMono>(("content", B.Go("HistoryLines", history).transform));
@@ -170,7 +169,7 @@ namespace Player.Scenes
             var meeting = view.gameObject.Add<CardMeetingPanel>(("_viewMono", view), ("_cardItemMeetingMono", card),
                 ("permaSprayVFX", B.Go("Spray", view)), ("blowAnimationVFX", B.Go("Blow", view)), ("buttonsPanel", buttons),
                 ("relationCardsUI", cards), ("_characterCardDetails", details), ("_characterCardDetailsViewMono", details.GetComponent<ViewMono>()),
-                ("startAudioSound", Sound("CardMeetStart")), ("blowSound", Sound("CardBlow")));
+                ("startAudioSound", B.Sound("CardMeetStart")), ("blowSound", B.Sound("CardBlow")));
             B.Btn("Details", buttons, "Details", meeting.ShowCardDetailsButton);
             B.Btn("CloseMeeting", buttons, "Close", meeting.ClosePanelButton);
             return meeting;

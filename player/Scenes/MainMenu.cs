@@ -29,9 +29,9 @@ namespace Player.Scenes
             var saveLoad = SaveLoadMenu.Build(canvas);
             menu.gameObject.Add<PRIRETRO.MainMenu>(
                 ("startNewGameKnot", "Prologue"),
-                ("patreonTMP", Label(B.Btn("Patreon", canvas, "Patreon", menu.OpenPatreon))),
+                ("patreonTMP", B.Label(B.Btn("Patreon", canvas, "Patreon", menu.OpenPatreon))),
                 ("optionsView", options), ("exitScreenView", exit),
-                ("continueButton", continueButton.gameObject), ("continueButtonTMP", Label(continueButton)),
+                ("continueButton", continueButton.gameObject), ("continueButtonTMP", B.Label(continueButton)),
                 ("newGameButton", B.Btn("NewGame", canvas, "New game", menu.StartNewGameButtonClick).gameObject),
                 ("devStoryButton", devStory),
                 ("exitButton", B.Btn("Exit", canvas, "Exit", menu.ExitButtonClicked).gameObject),
@@ -39,7 +39,7 @@ namespace Player.Scenes
                 ("PopupVersionDescTMP", B.Text("VersionDesc", popup, "A new version is out.")),
                 ("GameVersionTMP", B.Text("GameVersion", canvas)),
                 ("_saveLoadUIMono", saveLoad), ("saveLoadViewMono", saveLoad.GetComponent<ViewMono>()),
-                ("onEnterBGM", new AudioLibraryEntryReference { ids = B.L("MainMenuTheme") }));
+                ("onEnterBGM", B.Sound("MainMenuTheme")));
             B.Btn("Load", canvas, "Load", menu.LoadButtonClick);
             B.Btn("Options", canvas, "Options", menu.OptionsButtonClick);
             B.Btn("ItchIO", canvas, "itch.io", menu.OpenItchIO);
@@ -51,6 +51,5 @@ namespace Player.Scenes
             special.onClick.AddListener(special.gameObject.AddComponent<QuantumConsoleSpecialButtonMono>().ButtonClick);
         }
 
-        static TextMeshProUGUI Label(Button b) => b.GetComponent<TextMeshProUGUI>();
     }
 }

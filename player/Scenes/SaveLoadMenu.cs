@@ -21,8 +21,8 @@ namespace Player.Scenes
                 ("titleTMP", B.Text("SaveLoadTitle", view)),
                 ("groupTabsContent", B.Go("Tabs", view).transform), ("groupTabPrefab", TabPrefab()),
                 ("slotContent", B.Go("Slots", view).transform), ("slotPrefab", SlotPrefab()),
-                ("leftButtonView", left), ("leftButton", leftButton), ("leftButtonTitleTMP", leftButton.GetComponent<TextMeshProUGUI>()),
-                ("rightButtonView", right), ("rightButton", rightButton), ("rightButtonTitleTMP", rightButton.GetComponent<TextMeshProUGUI>()),
+                ("leftButtonView", left), ("leftButton", leftButton), ("leftButtonTitleTMP", B.Label(leftButton)),
+                ("rightButtonView", right), ("rightButton", rightButton), ("rightButtonTitleTMP", B.Label(rightButton)),
                 ("feedbackTMP", B.Text("SaveLoadFeedback", view)),
                 ("_popupDialogUI", B.Go("Popup", view).AddComponent<PopupDialogUI>()));
             B.Btn("SortNewest", view, "Newest first", () => ui.SetSorting(Sorting.Newest));
