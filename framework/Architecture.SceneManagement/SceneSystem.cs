@@ -27,7 +27,6 @@ namespace Architecture.SceneManagement
         [Inject] PayloadController _payloadController;
 
         public bool IsTransitioning { get; private set; }
-        public string LoadingText { get; private set; }
 
         // Loads the scene (the old one's objects are destroyed), waits until its controller has
         // started, runs the loading actions in order, then activates the controller. A payload,
@@ -51,7 +50,6 @@ namespace Architecture.SceneManagement
                 if (controller != null) await UniTask.WaitUntil(() => controller == null || controller.IsStarted);
                 foreach (var action in loadingActions ?? Array.Empty<LoadAction>())
                 {
-                    LoadingText = action.Text;
                     try
                     {
                         await action.Action();
@@ -61,14 +59,12 @@ namespace Architecture.SceneManagement
                         Debug.LogException(e);
                     }
                 }
-                LoadingText = null;
                 IsTransitioning = false;
                 if (controller != null) controller.ActivateScene();
             }
             finally
             {
                 IsTransitioning = false;
-                LoadingText = null;
             }
         }
     }

@@ -15,8 +15,6 @@ namespace Background
         public BackgroundControllerMono FindPlace(string placeName) =>
             Object.FindObjectsOfType<BackgroundControllerMono>().FirstOrDefault(p => p.PlaceName == placeName);
 
-        public string GetCurrentBackground(string placeName) => FindPlace(placeName)?.GetBGObjectName();
-
         public void ChangeBackground(ChangeBackgroundArgs args)
         {
             var place = args.Place != null ? args.Place : FindPlace(_defaultPlaceName);

@@ -16,7 +16,7 @@ namespace Commands
 
     public abstract class Command
     {
-        [Inject] CommandManager _commandManager;
+        [Inject] protected CommandManager _commandManager;
 
         public static T Create<T>() where T : Command =>
             Zen.Container != null ? Zen.Container.Instantiate<T>() : Activator.CreateInstance<T>();

@@ -107,8 +107,6 @@ namespace Dialogue
             _items.Clear();
         }
 
-        public List<string> GetItemTexts() => _items.Where(i => i != null).Select(i => i.text).ToList();
-
         private void AddItem(string text, Transform parent, GameObject prefab)
         {
             var go = prefab != null ? Instantiate(prefab) : new GameObject("ChatItem");

@@ -93,7 +93,6 @@ namespace Dialogue
     public class PlayerActionTagCommand : Command
     {
         [Inject] private IDialogueManager _dialogueManager;
-        [Inject] private CommandManager _commands;
         private InkBasedDialogueManager.Snapshot _snapshot;
         private static int _lastFrame = -1;
         private static CommandManager _lastManager;
@@ -104,11 +103,11 @@ namespace Dialogue
         // and not where the last one was taken (a click at open choices).
         protected override UniTask<bool> ExecuteInternal()
         {
-            var again = _lastFrame == Time.frameCount && _lastManager == _commands;
+            var again = _lastFrame == Time.frameCount && _lastManager == _commandManager;
             _lastFrame = Time.frameCount;
-            _lastManager = _commands;
+            _lastManager = _commandManager;
             _snapshot = (_dialogueManager as InkBasedDialogueManager)?.TakeSnapshot();
-            var previous = _commands?.History.LastOrDefault(c => c != this && c is PlayerActionTagCommand) as PlayerActionTagCommand;
+            var previous = _commandManager?.History.LastOrDefault(c => c != this && c is PlayerActionTagCommand) as PlayerActionTagCommand;
             return UniTask.FromResult(!again && _snapshot?.Sentence != null && previous?._snapshot?.StoryJson != _snapshot.StoryJson);
         }
 

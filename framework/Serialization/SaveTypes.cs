@@ -25,7 +25,6 @@ namespace Serialization
         public string SaveType;
         public DateTime DateTimeUtc;
         public DateTime DateTimeLocal;
-        public string AppVersion;
         public string FilePath;
         public Texture PreviewTexture;
         public bool IsPreviewTextureExistAndDecoded;

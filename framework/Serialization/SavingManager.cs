@@ -63,10 +63,12 @@ namespace Serialization
             return result;
         }
 
-        public Result CanManualSave()
+        public Result CanManualSave() => CanSave(FindSavables());
+
+        private Result CanSave(List<(string key, ISavable savable)> savables)
         {
             if (SavingStatusResolver.IsBlocked) return new ErrorResult("Saving is blocked now");
-            if (FindSavables().Count == 0) return new ErrorResult("Nothing to save here");
+            if (savables.Count == 0) return new ErrorResult("Nothing to save here");
             return new OKResult();
         }
 
@@ -76,11 +78,11 @@ namespace Serialization
             try
             {
                 args.token.ThrowIfCancellationRequested();
-                var check = CanManualSave();
-                if (check is ErrorResult blocked) throw new InvalidOperationException(blocked.Message);
+                var found = FindSavables();
+                if (CanSave(found) is ErrorResult blocked) throw new InvalidOperationException(blocked.Message);
 
                 var savables = new JObject();
-                foreach (var (key, savable) in FindSavables()) savables[key] = savable.CaptureAsJToken();
+                foreach (var (key, savable) in found) savables[key] = savable.CaptureAsJToken();
 
                 var utc = DateTime.UtcNow;
                 var saveType = string.IsNullOrEmpty(args.SaveType) ? nameof(SaveType.MANUAL) : args.SaveType;
@@ -120,7 +122,6 @@ namespace Serialization
                 SaveType = root.Value<string>("saveType"),
                 DateTimeUtc = utc,
                 DateTimeLocal = utc.ToLocalTime(),
-                AppVersion = root.Value<string>("appVersion"),
                 FilePath = path
             };
         }
