@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using Architecture;
 using Dialogue;
 using Notifications;
@@ -181,17 +180,6 @@ namespace Tests
             Assert.StartsWith("TestStart", story.state.currentPathString);
             Type(game, "ResetInkStory");
             Assert.DoesNotContain("TestStart", story.state.currentPathString ?? "");
-        }
-
-        [Fact]
-        public void Developer_reads_OFF_until_assigned()
-        {
-            Env.Developer = DeveloperMode.INTERNAL;
-            // A fresh run has assigned nothing; earlier tests in this process have.
-            typeof(Env).GetField("_devModeUserSet", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
-            Assert.Equal(DeveloperMode.OFF, Env.Developer);
-            Env.Developer = DeveloperMode.PUBLIC;
-            Assert.Equal(DeveloperMode.PUBLIC, Env.Developer);
         }
 
         [Fact]

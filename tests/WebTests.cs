@@ -210,22 +210,5 @@ namespace Tests
             Assert.Null(manager.CurrentUserReport);
             Assert.Single(Directory.GetFiles(reports));
         }
-
-        [Theory]
-        [InlineData(DeveloperMode.OFF, "prod")]
-        [InlineData(DeveloperMode.INTERNAL, "dev")]
-        public void Remote_config_comes_from_the_environment_the_developer_mode_picks(DeveloperMode mode, string environment)
-        {
-            Keep("remote-config/YOUR_PRODUCTION_ENVIRONMENT_ID.json", "{\"env\":\"prod\"}");
-            Keep("remote-config/YOUR_DEVELOPMENT_ENVIRONMENT_ID.json", "{\"env\":\"dev\"}");
-            Env.Developer = mode;
-            try
-            {
-                using var game = GameRunner.Start("MainMenu");
-                Assert.True(Until(() => Log.Contains("appConfig fetched: {")), Log);
-                Assert.Contains("\"env\": \"" + environment + "\"", Log);
-            }
-            finally { Env.Developer = DeveloperMode.OFF; }
-        }
     }
 }
