@@ -6,6 +6,7 @@ using System.Reflection;
 using Architecture;
 using TMPro;
 using UnityEngine;
+using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using Object = UnityEngine.Object;
 
@@ -92,5 +93,12 @@ namespace Player
             var handler = target.GetType().GetMethod(method);
             GetComponent<Button>().onClick.AddListener(() => handler.Invoke(target, null));
         }
+    }
+    // An event trigger's pointer entries, as a scene sets them: enter and exit call the given handlers.
+    public class PointerTrigger : MonoBehaviour, IPointerEnterHandler, IPointerExitHandler
+    {
+        public Action enter, exit;
+        public void OnPointerEnter(PointerEventData eventData) => enter();
+        public void OnPointerExit(PointerEventData eventData) => exit();
     }
 }

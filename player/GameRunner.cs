@@ -9,7 +9,9 @@ using Architecture;
 using Notifications;
 using QFSW.QC;
 using TMPro;
+using PRIRETRO;
 using UnityEngine;
+using UnityEngine.EventSystems;
 using UnityEngine.InputSystem;
 using UnityEngine.Networking;
 using UnityEngine.SceneManagement;
@@ -82,6 +84,20 @@ namespace Player
             return true;
         }
 
+        GameObject _hovered;
+
+        // Moves the pointer onto a shown object ("Name" or "Name#2") that handles it: the one it was on hears the exit, the new one the enter.
+        public bool Hover(string gameObjectName)
+        {
+            var target = Labelled(ShownObjects().Where(g => g.GetComponent<IPointerEnterHandler>() != null).ToList())
+                .FirstOrDefault(h => h.label == gameObjectName).item;
+            if (target == null) return false;
+            if (_hovered != null) foreach (var h in _hovered.GetComponents<IPointerExitHandler>()) h.OnPointerExit(new PointerEventData());
+            _hovered = target;
+            foreach (var h in target.GetComponents<IPointerEnterHandler>()) h.OnPointerEnter(new PointerEventData());
+            return true;
+        }
+
         public void Console(string text)
         {
             var console = Object.FindObjectOfType<QuantumConsole>();
@@ -126,15 +142,14 @@ namespace Player
 
         static IEnumerable<GameObject> ShownObjects() => Hierarchy().Where(Shown);
 
-        static List<(string label, Button button)> ShownButtons(IEnumerable<GameObject> shown)
+        static List<(string label, Button button)> ShownButtons(IEnumerable<GameObject> shown) =>
+            Labelled(shown.Select(g => g.GetComponent<Button>()).Where(b => b != null && b.interactable).ToList());
+
+        static List<(string label, T item)> Labelled<T>(List<T> items) where T : Object => items.Select(b =>
         {
-            var buttons = shown.Select(g => g.GetComponent<Button>()).Where(b => b != null && b.interactable).ToList();
-            return buttons.Select(b =>
-            {
-                var same = buttons.Where(x => x.name == b.name).ToList();
-                return (same.Count > 1 ? b.name + "#" + (same.IndexOf(b) + 1) : b.name, b);
-            }).ToList();
-        }
+            var same = items.Where(x => x.name == b.name).ToList();
+            return (same.Count > 1 ? b.name + "#" + (same.IndexOf(b) + 1) : b.name, b);
+        }).ToList();
 
         // Rich text as read: a sprite tag shows its sprite's name, other tags nothing.
         static string Plain(string text) =>
@@ -162,6 +177,9 @@ namespace Player
                 if (sprite != null) lines.Add("  " + g.name + " (image): " + sprite.name);
                 var bar = g.GetComponent<Slider>();
                 if (bar != null) lines.Add("  " + g.name + " (bar): " + bar.value.ToString("0.##", CultureInfo.InvariantCulture));
+                var scale = g.transform.localScale.x;
+                if (scale != 1 && g.transform.parent?.GetComponent<MapPlaceUI>() != null)
+                    lines.Add("  " + g.transform.parent.name + " (scale): " + scale.ToString("0.##", CultureInfo.InvariantCulture));
             }
             lines.AddRange(Scenes.Project.Status());
             return string.Join("\n", lines);
@@ -178,12 +196,13 @@ namespace Player
                     case "": return "";
                     case "key": Key(arg); break;
                     case "click": if (!Click(arg)) return "no button " + arg; break;
+                    case "hover": if (!Hover(arg)) return "nothing to hover " + arg; break;
                     case "console": Console(arg); break;
                     case "type": var f = arg.Split(' ', 2); if (!Type(f[0], f.Length > 1 ? f[1] : "")) return "no field " + f[0]; break;
                     case "wait": Wait(float.Parse(arg, CultureInfo.InvariantCulture)); return "";
                     case "screen": return Screen();
                     case "quit": Application.Quit(); return "";
-                    default: return "commands: key NAME, click NAME, console TEXT, type FIELD TEXT, wait SECONDS, screen, quit";
+                    default: return "commands: key NAME, click NAME, hover NAME, console TEXT, type FIELD TEXT, wait SECONDS, screen, quit";
                 }
             }
             catch (Exception e)

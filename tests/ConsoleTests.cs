@@ -216,9 +216,9 @@ namespace Tests
         }
 
         [Theory]
-        [InlineData(DeveloperMode.OFF, "prod", false)]
+        [InlineData(DeveloperMode.PUBLIC, "prod", false)]
         [InlineData(DeveloperMode.INTERNAL, "dev", true)]
-        public void Internal_mode_picks_the_development_config_and_lets_the_logger_print(DeveloperMode mode, string config, bool prints)
+        public void Internal_mode_picks_the_development_config_and_prints_the_story_trace(DeveloperMode mode, string config, bool prints)
         {
             var folder = Directory.CreateTempSubdirectory().FullName;
             Directory.CreateDirectory(Path.Combine(folder, "remote-config"));
@@ -231,9 +231,10 @@ namespace Tests
             var end = DateTime.Now.AddSeconds(20);
             while (!logs.Any(l => l.StartsWith("RemoteConfigService")) && DateTime.Now < end) game.Wait(0.1f);
             Assert.Equal(config, (string)RemoteConfigService.Instance.appConfig.config["main"]);
-            Play.Get<PRIRETROLogger>().Log("logger line");
-            game.Frames(2);
-            Assert.Equal(prints, logs.Contains("logger line"));
+            Assert.Equal("", game.Execute("click NewGame"));
+            game.Wait(2);
+            Assert.Contains("Line: Good morning!", game.Screen());
+            Assert.Equal(prints, logs.Any(l => l.StartsWith("[VN] Prologue: Mira: Good morning!")));
         }
     }
 }

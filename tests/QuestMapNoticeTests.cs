@@ -77,13 +77,13 @@ namespace Tests
             game.Wait(0.5f);
             Assert.Contains("PlaceTitle: Town Entry\n  PlaceLock (image): place_open\n  PlaceTitle: Square\n  PlaceLock (image): place_locked\n  PlaceTitle: Forge\n  PlaceLock (image): place_locked", game.Screen());
 
-            var wrapper = Object.FindObjectsOfType<MapPlaceUI>().Single(p => p.PlaceId == "SQUARE").transform.GetChild(0);
-            wrapper.parent.GetComponent<MapPlaceUI>().PointerEnter();
+            Assert.Equal("", game.Execute("hover SQUARE"));
             game.Wait(0.6f);
-            Assert.Equal(1.1f, wrapper.localScale.x, 3);
-            wrapper.parent.GetComponent<MapPlaceUI>().PointerExit();
+            Assert.Contains("SQUARE (scale): 1.1\n", game.Screen());
+            Assert.Equal("", game.Execute("hover TOWN_ENTRY"));
             game.Wait(0.6f);
-            Assert.Equal(1f, wrapper.localScale.x, 3);
+            Assert.DoesNotContain("SQUARE (scale)", game.Screen());
+            Assert.Contains("TOWN_ENTRY (scale): 1.1\n", game.Screen());
 
             game.Click("SQUARE");
             Assert.Contains("MapFeedback: In next update...", game.Screen());

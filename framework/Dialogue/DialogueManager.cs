@@ -54,6 +54,7 @@ namespace Dialogue
         [Inject(Id = "DefaultLastUsedChatPlaceName")] private string _chatPlace;
         [Inject] private SavingManager _savingManager;
         [Inject] protected CommandManager CommandManager;
+        [Inject] private Architecture.ILogger _logger;
 
         protected InstructionWareCoordinator InstructionWareCoordinator { get; private set; }
 
@@ -142,7 +143,7 @@ namespace Dialogue
                 var line = story.Continue()?.Trim();
                 var tags = story.currentTags?.ToList() ?? new List<string>();
                 if (_settings?.VNLineDebugging == true)
-                    Debug.Log($"[VN] {_lastVisited}: {line}" + string.Concat(tags.Select(t => " #" + t)));
+                    _logger.Log($"[VN] {_lastVisited}: {line}" + string.Concat(tags.Select(t => " #" + t)));
                 foreach (var tag in tags)
                     RunTag(tag);
                 if (string.IsNullOrEmpty(line))
@@ -159,7 +160,7 @@ namespace Dialogue
             if (advanced)
                 return;
             if (_settings?.VNLineDebugging == true)
-                Debug.Log("[VN] story end");
+                _logger.Log("[VN] story end");
             StoryEnd?.Invoke();
         }
 
@@ -168,7 +169,7 @@ namespace Dialogue
             try
             {
                 if (!InstructionWareCoordinator.Handle(tag) && _settings?.VNLineDebugging == true)
-                    Debug.Log("[VN] no ware for tag: " + tag);
+                    _logger.Log("[VN] no ware for tag: " + tag);
             }
             catch (Exception e)
             {

@@ -189,6 +189,7 @@ namespace Player.Scenes
                     ("Wrapper", wrapper), ("titleTMP", B.Text("PlaceTitle", wrapper)), ("LockImage", B.Img("PlaceLock", wrapper)),
                     ("UnlockedSprite", B.Art("place_open")), ("LockedSprite", B.Art("place_locked")), ("_button", go.AddComponent<Button>()));
                 ui.GetComponent<Button>().onClick.AddListener(ui.ButtonClick);
+                go.Add<PointerTrigger>(("enter", (Action)ui.PointerEnter), ("exit", (Action)ui.PointerExit));
             }
         }
 
