@@ -64,15 +64,16 @@ namespace PRIRETRO
 			_timeoutController = new TimeoutController(_cts, DelayType.UnscaledDeltaTime, PlayerLoopTiming.Update);
 			// After 10 seconds _cts is cancelled, so the wait below ends even if the browser never
 			// redirects.
-			_timeoutController.Timeout(TimeSpan.FromSeconds(10));
+			_timeoutController.Timeout(TimeSpan.FromSeconds(10)).Register(_cts.Cancel);
 			var token = _cts.Token;
 			token.Register(() => { Debug.LogWarning("Patreon token cancelled"); });
 
 			// A new random state is made for each attempt. A redirect carrying any other state
 			// leaves _code empty.
 			_state = CreateState();
-			// The listener needs its own thread because Accept blocks until the browser connects.
-			_localServerThread = new Thread(BindPatreonPage);
+			// The listener needs its own thread because Accept blocks until the browser connects. Its
+			// exception (the port still held by an earlier try) is logged and the game goes on.
+			_localServerThread = new Thread(() => { try { BindPatreonPage(); } catch (Exception e) { Debug.LogException(e); } });
 			_localServerThread.Start();
 
 			Application.OpenURL(BrowserAuthPageURL);
@@ -129,8 +130,8 @@ namespace PRIRETRO
 		{
 			_cts?.Cancel();
 			if (!_localServerThread.IsAlive) return;
-			_localServerThread.Abort();
-			server.Disconnect(false);
+			// Closing the listening socket ends the waiting Accept.
+			server.Close();
 		}
 
 		public void RefreshToken()
@@ -203,7 +204,7 @@ namespace PRIRETRO
 			// Loopback only, so the browser on this machine is the only client. Only the first
 			// connection is accepted, then the socket is closed.
 			var ep = new IPEndPoint(IPAddress.Loopback, port);
-			server = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+			var server = this.server = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
 			server.Bind(ep);
 			server.Listen(1);
 

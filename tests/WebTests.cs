@@ -99,6 +99,20 @@ namespace Tests
             Assert.Contains("TOKEN received: True", Log);
         }
 
+        [Fact]
+        public void Patreon_second_try_after_an_unanswered_one_goes_on_and_gets_the_token()
+        {
+            Keep("identity.json", "{\"full_name\":\"Ada Patron\"}");
+            using var game = GameRunner.Start("MainMenu");
+            Environment.SetEnvironmentVariable("WEB_STANDIN", null); // the first try's browser gets no answer
+            game.Click("PatreonLogin");
+            game.Wait(1);
+            Environment.SetEnvironmentVariable("WEB_STANDIN", _web.Url);
+            game.Click("PatreonLogin");
+            Assert.True(Until(() => Log.Contains("TOKEN received: True")), Log);
+            Assert.Contains("SocketException", Log);
+        }
+
         [Theory]
         [InlineData("code={0}&state={1}", true)]
         [InlineData("state={1}&code={0}&scope=identity", true)]
@@ -120,6 +134,8 @@ namespace Tests
             patreon.ConnectAsync().Forget();
             Assert.Equal(token, Until(() => Log.Contains("TOKEN received: True"), token ? 15 : 1));
             Assert.Equal(token, Log.Contains("/api/oauth2/token?"));
+            // With no code the wait ends at the 10-second timeout.
+            if (!token) Assert.True(Until(() => Log.Contains("Patreon token cancelled")), Log);
             patreon.Cancel();
         }
 
