@@ -94,6 +94,7 @@ namespace Player
             GetComponent<Button>().onClick.AddListener(() => handler.Invoke(target, null));
         }
     }
+
     // An event trigger's pointer entries, as a scene sets them: enter and exit call the given handlers.
     public class PointerTrigger : MonoBehaviour, IPointerEnterHandler, IPointerExitHandler
     {
