@@ -53,8 +53,8 @@ namespace PRIRETRO
 
     private void StateChanged(ViewState? arg1, ViewState arg2)
     {
-      // Opening starts the sway loop. Closed finishes the tweens and resets scale and rotation, so
-      // the next opening starts from rest.
+      // Opening starts the sway loop. Closed finishes the tweens and resets the portrait's scale and
+      // rotation, so the next opening starts from rest.
       if (arg2 == ViewState.Opening)
       {
         FireAnimation().Forget();
@@ -67,8 +67,8 @@ namespace PRIRETRO
         cardTweenerSX = null;
         cardTweenerSY?.Complete();
         cardTweenerSY = null;
-        transform.localScale = new UnityEngine.Vector3(1, 1, 1);
-        transform.localRotation = Quaternion.identity;
+        characterImage.transform.localScale = new UnityEngine.Vector3(1, 1, 1);
+        characterImage.transform.localRotation = Quaternion.identity;
       }
     }
 
@@ -79,13 +79,14 @@ namespace PRIRETRO
 
     /// <summary>
     /// Each pass rotates the portrait to the opposite side and waits for that rotation to finish.
-    /// The loop stops when the component is disabled or the transform or portrait is destroyed.
+    /// The loop stops when the view closes, the component is disabled or the transform or portrait
+    /// is destroyed.
     /// </summary>
     private async UniTask FireAnimation()
     {
       if (transform.IsNull() || characterImage.IsNull()) return;
       bool lastOn = false;
-      while (this.enabled)
+      while (this.enabled && _viewMono.IsOpened())
       {
         StartTweener(lastOn);
         bool complete = false;

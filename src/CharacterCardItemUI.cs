@@ -51,6 +51,7 @@ namespace PRIRETRO
       }
       else
       {
+        Locked = false;
         SetLock(false);
         _relationData = relationData;
         CharacterNameTMP.SetText(relationData.Character.GetName());
@@ -74,10 +75,10 @@ namespace PRIRETRO
 
     public void OnPointerEnter(PointerEventData eventData)
     {
-      // Finish the earlier hover tweens first so enter and exit never drive the wrapper scale at
-      // once. SetAutoKill(false) keeps them alive, so Complete can still snap them to their end
-      // values.
-      pointerTweeners.ForEach((e) => e.Complete());
+      // Finish and kill the earlier hover tweens first so enter and exit never drive the wrapper
+      // scale at once. SetAutoKill(false) keeps them alive, so Kill(true) can still snap them to
+      // their end values.
+      pointerTweeners.ForEach((e) => e.Kill(true));
       pointerTweeners.Clear();
       if (Locked)
       {
@@ -99,7 +100,7 @@ namespace PRIRETRO
 
     public void OnPointerExit(PointerEventData eventData)
     {
-      pointerTweeners.ForEach((e) => e.Complete());
+      pointerTweeners.ForEach((e) => e.Kill(true));
       pointerTweeners.Clear();
       if (Locked) return;
 

@@ -47,7 +47,7 @@ namespace PRIRETRO
 		void Start()
 		{
 			// Both subscriptions are made in Start, so the injected manager and view must already
-			// be set; only the relation handler is removed in OnDestroy.
+			// be set; both are removed in OnDestroy.
 			_relationsManager.RelationUpdated += RelationUpdated;
 			ViewMono.StateChanged             += ViewStateChanged;
 
@@ -59,6 +59,7 @@ namespace PRIRETRO
 		private void OnDestroy()
 		{
 			_relationsManager.RelationUpdated -= RelationUpdated;
+			ViewMono.StateChanged             -= ViewStateChanged;
 		}
 
 		void ViewStateChanged(ViewState? arg1, ViewState arg2)

@@ -55,7 +55,11 @@ namespace Tests
             Assert.Equal(Vector3.zero, card.localEulerAngles);
             game.Click("Details");
             Assert.Contains("DetailsName: Mira", game.Screen());
+            game.Wait(1.5f); // the portrait sways while the details are open, and rests once closed
             game.Click("CloseDetails");
+            game.Wait(0.5f);
+            var portrait = Array.Find(Object.FindObjectsOfType<UnityEngine.UI.Image>(), i => i.name == "DetailsPortrait").transform;
+            Assert.Equal((Vector3.zero, Vector3.one), (portrait.localEulerAngles, portrait.localScale));
             game.Click("CloseMeeting");
             game.Wait(0.5f);
             Assert.DoesNotContain("MeetingPanel", game.Screen());
