@@ -59,7 +59,8 @@ namespace PRIRETRO
 
             // Applies the current state at once, since the stream loop only reacts to later
             // changes.
-            SkipDialogueOptionChanged(_skipModeDmPassive.State);
+            if (_skipModeDmPassive != null)
+                SkipDialogueOptionChanged(_skipModeDmPassive.State);
 
             if (_autoModeDmPassive != null)
             {
@@ -68,7 +69,8 @@ namespace PRIRETRO
                     .Forget();
             }
 
-            AutoDialogueOptionChanged(_autoModeDmPassive.State);
+            if (_autoModeDmPassive != null)
+                AutoDialogueOptionChanged(_autoModeDmPassive.State);
             
 
             // Sets the history toggle to match the view's state at start.
@@ -194,16 +196,24 @@ namespace PRIRETRO
             if(GlobalActionBlocker.InProgress)
                 return;
             
-            // Started and Finished bracket the work so the blocker can track IsRunning.
+            // Started and Finished bracket the work so the blocker can track IsRunning; Finished
+            // fires even when the save throws.
+            _globalActionBlocker.AddAction(this);
             Started?.Invoke(this);
             savingOrLoading = true;
-            await _savingManager.SaveAsync(new RequestSaveArgs()
+            try
             {
-                SaveType = "QUICK",
-                slotName = _savingManager.GetDefaultNewSlotNameWithExtra("QUICK"),
-            });
-            savingOrLoading = false;
-            Finished?.Invoke(this);
+                await _savingManager.SaveAsync(new RequestSaveArgs()
+                {
+                    SaveType = "QUICK",
+                    slotName = _savingManager.GetDefaultNewSlotNameWithExtra("QUICK"),
+                });
+            }
+            finally
+            {
+                savingOrLoading = false;
+                Finished?.Invoke(this);
+            }
         }
 
         public void QLoadButtonPressed()
@@ -216,14 +226,20 @@ namespace PRIRETRO
             if(GlobalActionBlocker.InProgress)
                 return;
             
-            // Unlike quick save, load registers itself with the blocker, which then hears Started
+            // Like quick save, load registers itself with the blocker, which then hears Started
             // and Finished.
             _globalActionBlocker.AddAction(this);
             Started?.Invoke(this);
             savingOrLoading = true;
-            await _savingManager.LoadAndRestoreLastSave();
-            savingOrLoading = false;
-            Finished?.Invoke(this);
+            try
+            {
+                await _savingManager.LoadAndRestoreLastSave();
+            }
+            finally
+            {
+                savingOrLoading = false;
+                Finished?.Invoke(this);
+            }
         }
 
         public bool IsRunning => savingOrLoading;

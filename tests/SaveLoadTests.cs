@@ -10,6 +10,7 @@ using Newtonsoft.Json.Linq;
 using Player;
 using PRIRETRO;
 using Questing;
+using Serialization;
 using UnityEngine;
 using Xunit;
 using static Tests.Play;
@@ -84,6 +85,24 @@ namespace Tests
             game.Wait(3f);
             game.Key("F5");
             Assert.Contains("notice [rightSide]: Save failed!", game.Screen());
+        }
+
+        [Fact]
+        public void Quick_save_and_load_hold_the_global_blocker_while_they_run_and_free_it_when_they_fail()
+        {
+            using var game = Start("MainScene");
+            var saving = Get<SavingManager>();
+            bool? blockedWhileSaving = null;
+            saving.PreSave += _ => blockedWhileSaving = GlobalActionBlocker.InProgress;
+            game.Click("QSave");
+            Assert.True(blockedWhileSaving);
+            Action<SaveSlotRuntimeData> fail = _ => throw new IOException("disk failed");
+            saving.PostStateRestore += fail;
+            game.Click("QLoad");
+            game.Wait(1f);
+            saving.PostStateRestore -= fail;
+            Assert.False(GlobalActionBlocker.InProgress);
+            Assert.False(Find<VNBottomLineButtonsMenu>().IsRunning);
         }
 
         [Fact]

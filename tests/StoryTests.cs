@@ -1,6 +1,9 @@
+using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using Architecture;
+using Dialogue;
 using Player;
 using PRIRETRO;
 using Questing;
@@ -127,6 +130,20 @@ namespace Tests
             Assert.Equal(2, Get<RelationsManager>().GetAllRelations().Single(r => r.Character.GetID() == "mira").Level);
             game.Click("Auto");
             Assert.Contains(", Skip, Auto,", game.Screen());
+        }
+
+        [Theory]
+        [InlineData(typeof(SkipModeDmPassive))]
+        [InlineData(typeof(AutoModeDmPassive))]
+        public void The_bar_sets_up_when_the_dialogue_manager_lacks_skip_or_auto(Type missing)
+        {
+            using var game = Start("MainScene");
+            var dm = (InkBasedDialogueManager)Get<IDialogueManager>();
+            DmPassive kept = missing == typeof(SkipModeDmPassive) ? new AutoModeDmPassive(dm) : new SkipModeDmPassive(dm);
+            kept.State.Value = true;
+            typeof(InkBasedDialogueManager).GetField("<DmPassives>k__BackingField", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(dm, new DmPassiveSet(kept));
+            Assert.Null(Record.Exception(Object.FindObjectOfType<VNBottomLineButtonsMenu>().Initialize));
+            Assert.Contains((kept is AutoModeDmPassive ? "Auto" : "Skip") + " [on]", game.Screen());
         }
 
         [Fact]
