@@ -486,9 +486,10 @@ namespace PRIRETRO
 
         public async UniTask SaveOnSlot(SaveSlotItemUI saveSlotItemUI)
         {
-            // This does not set _ctsProcessing, so the guard checks only other operations, yet it
-            // clears _ctsProcessing at the end.
+            // Holds _ctsProcessing until the save ends, so clicks and mode switches meanwhile are
+            // ignored.
             if (IsProcessing) return;
+            _ctsProcessing = _ctsProcessing.RefreshEx();
 
             SendFeedback("Saving...").Forget();
 
@@ -567,7 +568,8 @@ namespace PRIRETRO
             if (IsProcessing) return;
             // Clicking the tab that is already selected does not reload it.
             if (groupTab.Title.EqualsEx(currentGroupSelected)) return;
-            SelectGroupTab(groupTab).Forget();
+            _ctsProcessing = _ctsProcessing.RefreshEx();
+            SelectGroupTab(groupTab).ContinueWith(() => _ctsProcessing = null).Forget();
         }
 
         public void CleanGroupTabs()

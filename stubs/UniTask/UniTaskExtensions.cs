@@ -1,4 +1,4 @@
-// Stand-in for UniTask's extensions (Cysharp.Threading.Tasks): Forget, AttachExternalCancellation, destroy tokens, awaiting UnityWebRequest.
+// Stand-in for UniTask's extensions (Cysharp.Threading.Tasks): Forget, ContinueWith, AttachExternalCancellation, destroy tokens, awaiting UnityWebRequest.
 using System;
 using System.Runtime.CompilerServices;
 using System.Threading;
@@ -13,6 +13,12 @@ namespace Cysharp.Threading.Tasks
         public static void Forget(this UniTask task) => LogFault(task.Task);
 
         public static void Forget<T>(this UniTask<T> task) => LogFault(task.Task);
+
+        public static async UniTask ContinueWith(this UniTask task, Action continuationFunction)
+        {
+            await task;
+            continuationFunction();
+        }
 
         static void LogFault(Task task)
         {
