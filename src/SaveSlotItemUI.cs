@@ -151,7 +151,8 @@ namespace PRIRETRO
             // Wait for any other tile's decode frame to finish first.
             await UniTask.WaitWhile(() => thisFrameIsDecoding);
 
-            if(this.GetCancellationTokenOnDestroy().IsNullOrCanceled())
+            // The tile may have been set empty or to another slot meanwhile.
+            if(this.GetCancellationTokenOnDestroy().IsNullOrCanceled() || SaveSlotRuntimeData?.FilePath != saveSlotRuntimeData.FilePath)
                 return;
 
             bool startedDecoding = false;
