@@ -248,18 +248,23 @@ namespace PRIRETRO
         }
 
         /// <summary>
-        /// Both "VN" and "VNROAM" lead to EnterVNModeAsync. An empty string is logged and ignored.
-        /// Any other string throws.
+        /// "VN" leads to EnterVNModeAsync and "VNROAM" to ExitVNModeAsync. An empty string is
+        /// logged and ignored. Any other string throws.
         /// </summary>
         public async UniTask EnterMode(string modeString)
         {
             if (L.LogIfIsEmpty(modeString))
                 return;
 
-            if (CompareMode(modeString, "VN") ||
-                CompareMode(modeString, "VNROAM"))
+            if (CompareMode(modeString, "VN"))
             {
                 await EnterVNModeAsync();
+                return;
+            }
+
+            if (CompareMode(modeString, "VNROAM"))
+            {
+                await ExitVNModeAsync();
                 return;
             }
 

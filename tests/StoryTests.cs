@@ -215,5 +215,19 @@ namespace Tests
             Assert.True(manager.IsCurrentMode("VN"));
             Assert.False(manager.IsCurrentMode("VNROAM"));
         }
+
+        [Fact]
+        public void A_quick_save_made_in_roam_mode_loads_back_into_roam_mode()
+        {
+            using var game = NewGame();
+            Object.FindObjectOfType<MainSceneController>().ExitVNModeAsync();
+            game.Wait(1f);
+            game.Key("F5");
+            game.Wait(1f);
+            game.Key("F9");
+            game.Wait(1f);
+            Assert.Contains("mode: VNROAM", game.Screen());
+            Assert.Equal("TopRightButtons", Views(game));
+        }
     }
 }
