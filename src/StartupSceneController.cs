@@ -19,7 +19,7 @@ namespace PRIRETRO
         /// <summary>
         /// Times are in milliseconds; the inspector range limits them to 500–20000.
         /// </summary>
-        [Range(500, 20000)] public float viewOpenWaitMs = 2f;
+        [Range(500, 20000)] public float viewOpenWaitMs = 2000f;
         [Range(500, 20000)] public float viewClosedWaitMs = 500f;
     }
 
@@ -55,6 +55,7 @@ namespace PRIRETRO
 
         private void RefreshCurrentViewToken()
         {
+            _ctsCurrentView?.Dispose();
             _ctsCurrentView = new CancellationTokenSource();
         }
 
@@ -157,16 +158,17 @@ namespace PRIRETRO
         {
             try
             {
+                timeoutController.Dispose();
                 timeoutController = new TimeoutController();
                 currentTimeoutToken = timeoutController.Timeout(TimeSpan.FromMilliseconds(timeoutMs));
 
                 // Whichever comes first ends the wait: a skip, the timeoutMs cap, or
                 // viewOpenWaitMs.
-                var linkedToken = CancellationTokenSource.CreateLinkedTokenSource(token, currentTimeoutToken).Token;
+                using var linkedCts = CancellationTokenSource.CreateLinkedTokenSource(token, currentTimeoutToken);
 
                 await UniTask.Delay(TimeSpan.FromMilliseconds(current.viewOpenWaitMs),
                     delayTiming: PlayerLoopTiming.PostLateUpdate,
-                    cancellationToken: linkedToken);
+                    cancellationToken: linkedCts.Token);
             }
             catch
             {
@@ -197,6 +199,7 @@ namespace PRIRETRO
         private async UniTask AwaitCloseTimerAsync()
         {
             timeoutController.Reset();
+            timeoutController.Dispose();
             timeoutController = new TimeoutController();
             
             currentTimeoutToken = timeoutController.Timeout(TimeSpan.FromMilliseconds(timeoutMs));
