@@ -235,7 +235,6 @@ namespace PRIRETRO
         public void OptionsButtonClick()
         {
             ShowOptions();
-            _audioManager.PlaySFXAsync(buttonClickSound);
         }
 
         public void DevStoryButtonClick()

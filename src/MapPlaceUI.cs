@@ -104,8 +104,7 @@ namespace PRIRETRO
                 }
                 else
                 {
-                    // Travel is done by PlaceName, while the unlock check uses PlaceId.
-                    _mapManager.TryTravelToPlace(PlaceName);
+                    _mapManager.TryTravelToPlace(PlaceId);
                 }
             }
         }

@@ -58,7 +58,8 @@ namespace PRIRETRO
             feedbackTMP.SetText(feedback);
             if(sec > 0)
             {
-                await UniTask.Delay(sec * 1000, false, PlayerLoopTiming.Update, _feedbackCts.LinkWithEx(new System.Threading.CancellationToken[] { this.GetCancellationTokenOnDestroy() }).Token);
+                using var linkedCts = _feedbackCts.LinkWithEx(new System.Threading.CancellationToken[] { this.GetCancellationTokenOnDestroy() });
+                await UniTask.Delay(sec * 1000, false, PlayerLoopTiming.Update, linkedCts.Token);
 
                 // Checked again after the delay so a newer message or a destroyed object skips the
                 // clearing.

@@ -145,6 +145,7 @@ namespace PRIRETRO
 			}
 
 			mainKeyClicked = 1;
+			lastClicktime = Time.time;
 		}
 
 		private void HandleQWEKey()
