@@ -62,9 +62,9 @@ namespace PRIRETRO
 		{
 			_cts = TaskEx.RefreshEx(_cts);
 			_timeoutController = new TimeoutController(_cts, DelayType.UnscaledDeltaTime, PlayerLoopTiming.Update);
-			// After 10 seconds _cts is cancelled, so the wait below ends even if the browser never
-			// redirects.
-			_timeoutController.Timeout(TimeSpan.FromSeconds(10)).Register(_cts.Cancel);
+			// After five minutes, time enough to log in and approve in the browser, _cts is cancelled,
+			// so the wait below ends and the listener closes even if the browser never redirects.
+			_timeoutController.Timeout(TimeSpan.FromMinutes(5)).Register(_cts.Cancel);
 			var token = _cts.Token;
 			token.Register(() => { Debug.LogWarning("Patreon token cancelled"); });
 
@@ -72,8 +72,9 @@ namespace PRIRETRO
 			// leaves _code empty.
 			_state = CreateState();
 			// The listener needs its own thread because Accept blocks until the browser connects. Its
-			// exception (the port still held by an earlier try) is logged and the game goes on.
-			_localServerThread = new Thread(() => { try { BindPatreonPage(); } catch (Exception e) { Debug.LogException(e); } });
+			// exception (the port held elsewhere, or Accept ended by cancel or timeout) is logged and
+			// the game goes on.
+			_localServerThread = new Thread(() => { try { BindPatreonPage(token); } catch (Exception e) { Debug.LogException(e); } });
 			_localServerThread.Start();
 
 			Application.OpenURL(BrowserAuthPageURL);
@@ -103,7 +104,7 @@ namespace PRIRETRO
 			{
 				request = new HTTPRequest(TokenUri, HTTPMethods.Post, (req, res) =>
 				{
-					token = JsonConvert.DeserializeObject<Token>(res.DataAsText);
+					if (res?.StatusCode == 200) token = JsonConvert.DeserializeObject<Token>(res.DataAsText);
 				});
 
 				request.AddHeader("Content-Type", "application/x-www-form-urlencoded");
@@ -118,7 +119,8 @@ namespace PRIRETRO
 				return null;
 			}
 
-			// The response callback sets token later. The result is null on cancel or timeout.
+			// The response callback sets token later, for status 200 only. An error status or a failed
+			// connection ends this wait only through cancel or timeout. The result is then null.
 			await UniTask.WaitUntil(
 				() => token != null || cancellationToken.IsNullOrCanceled() ||
 				      request.IsTimedOut || request.IsConnectTimedOut, PlayerLoopTiming.Update);
@@ -129,9 +131,9 @@ namespace PRIRETRO
 		public void Cancel()
 		{
 			_cts?.Cancel();
-			if (!_localServerThread.IsAlive) return;
+			if (_localServerThread?.IsAlive != true) return;
 			// Closing the listening socket ends the waiting Accept.
-			server.Close();
+			server?.Close();
 		}
 
 		public void RefreshToken()
@@ -165,8 +167,8 @@ namespace PRIRETRO
 			{
 				request = new HTTPRequest(uri, HTTPMethods.Get, (req, res) =>
 				{
-					Debug.Log(res.DataAsText);
-					if (res.StatusCode == 200) result = res.DataAsText;
+					Debug.Log(res?.DataAsText);
+					if (res?.StatusCode == 200) result = res.DataAsText;
 				});
 
 				request.AddHeader("Authorization", "Bearer " + _lastToken.access_token);
@@ -199,14 +201,16 @@ namespace PRIRETRO
 
 		private Socket server;
 
-		private void BindPatreonPage()
+		private void BindPatreonPage(CancellationToken cancellationToken)
 		{
 			// Loopback only, so the browser on this machine is the only client. Only the first
-			// connection is accepted, then the socket is closed.
+			// connection is accepted, then the socket is closed. A cancel or the timeout closes it
+			// too, which ends the waiting Accept.
 			var ep = new IPEndPoint(IPAddress.Loopback, port);
 			var server = this.server = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
 			server.Bind(ep);
 			server.Listen(1);
+			using var stop = cancellationToken.Register(server.Close);
 
 			var incoming = server.Accept();
 			byte[] bytes = new byte[1000];

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
 using System.Text;
@@ -73,6 +74,18 @@ namespace Tests
             return awaiter.GetResult();
         }
 
+        // Game time only, frame by frame with no real pause: for the sign-in's minutes-long timeout.
+        static void Frames(double seconds)
+        {
+            for (var i = 0; i < seconds / PlayerLoopHost.DeltaTime; i++) PlayerLoopHost.RunFrame();
+        }
+
+        static bool PortFree()
+        {
+            try { var listener = new TcpListener(IPAddress.Loopback, 8080); listener.Start(); listener.Stop(); return true; }
+            catch (SocketException) { return false; }
+        }
+
         static void Loop()
         {
             PlayerLoopHost.Reset();
@@ -85,6 +98,16 @@ namespace Tests
             using var tcp = new TcpClient("127.0.0.1", 8080);
             tcp.GetStream().Write(Encoding.ASCII.GetBytes("GET /?" + query + " HTTP/1.1\r\nHost: localhost:8080\r\n\r\n"));
             new StreamReader(tcp.GetStream()).ReadToEnd();
+        }
+
+        // The browser on the opened sign-in page: the stand-in issues a code, the redirect (e.g. "code={0}&state={1}") goes to the listener.
+        void Browser(string url, string redirect)
+        {
+            var ask = new HttpRequestMessage(HttpMethod.Get, _web.Url + new Uri(url).PathAndQuery);
+            ask.Headers.Add("X-Original-Host", "www.patreon.com");
+            using var http = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false });
+            var issued = HttpUtility.ParseQueryString(http.Send(ask).Headers.Location.Query);
+            Listener(string.Format(redirect, issued["code"], issued["state"]));
         }
 
         [Fact]
@@ -122,21 +145,53 @@ namespace Tests
         public void Patreon_takes_the_code_only_from_a_redirect_carrying_its_state(string redirect, bool token)
         {
             Loop();
-            Application.urlOpened += url =>
-            {
-                var ask = new HttpRequestMessage(HttpMethod.Get, _web.Url + new Uri(url).PathAndQuery);
-                ask.Headers.Add("X-Original-Host", "www.patreon.com");
-                using var http = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false });
-                var issued = HttpUtility.ParseQueryString(http.Send(ask).Headers.Location.Query);
-                Listener(string.Format(redirect, issued["code"], issued["state"]));
-            };
+            Application.urlOpened += url => Browser(url, redirect);
             var patreon = new Patreon();
             patreon.ConnectAsync().Forget();
             Assert.Equal(token, Until(() => Log.Contains("TOKEN received: True"), token ? 15 : 1));
             Assert.Equal(token, Log.Contains("/api/oauth2/token?"));
-            // With no code the wait ends at the 10-second timeout.
-            if (!token) Assert.True(Until(() => Log.Contains("Patreon token cancelled")), Log);
+            // With no code the wait ends at the five-minute timeout.
+            if (!token) { Frames(300); Assert.Contains("Patreon token cancelled", Log); }
             patreon.Cancel();
+        }
+
+        [Fact]
+        public void Patreon_waits_minutes_for_the_browser_and_frees_its_port_at_the_timeout_or_a_cancel()
+        {
+            Loop();
+            string page = null;
+            Application.urlOpened += url => page = url;
+            var patreon = new Patreon();
+            patreon.Cancel(); // before any connect
+            patreon.ConnectAsync().Forget();
+            Frames(11); // logging in and approving takes the user more than ten seconds
+            Browser(page, "code={0}&state={1}");
+            Assert.True(Until(() => Log.Contains("TOKEN received: True") && Log.Contains("\"type\":\"user\"")), Log);
+
+            patreon.ConnectAsync().Forget(); // the browser never comes back
+            Frames(301);
+            Assert.True(Until(PortFree, 2), Log);
+            patreon.ConnectAsync().Forget();
+            Until(() => false, 0.2);
+            patreon.Cancel();
+            Assert.True(Until(PortFree, 2), Log);
+        }
+
+        [Theory]
+        [InlineData(true)] // the token endpoint answers 400 to a code it never issued
+        [InlineData(false)] // no connection
+        public void Patreon_takes_no_token_from_an_error_status_or_a_failed_connection(bool reachable)
+        {
+            Loop();
+            string page = null;
+            Application.urlOpened += url => page = url;
+            new Patreon().ConnectAsync().Forget();
+            if (!reachable) Environment.SetEnvironmentVariable("WEB_STANDIN", null);
+            Until(() => false, 0.2);
+            Listener("code=MADEUP&state=" + HttpUtility.ParseQueryString(new Uri(page).Query)["state"]);
+            Assert.True(Until(() => { Frames(10); return Log.Contains("TOKEN received"); }), Log); // the wait ends at the timeout
+            Assert.Contains("TOKEN received: False", Log);
+            Assert.DoesNotContain("NullReferenceException", Log);
         }
 
         [Fact]
