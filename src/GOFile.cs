@@ -54,7 +54,7 @@ namespace PRIRETRO
         {
             try
             {
-                var webRequest = UnityWebRequest.Get(GetContentAPIUrl(contentId));
+                using var webRequest = UnityWebRequest.Get(GetContentAPIUrl(contentId));
                 var asyncRequest = webRequest.SendWebRequest();
                 await Web.AwaitAsyncOpWithProgressAsync("GetFile=" + contentId, asyncRequest, token, onProgressUpdateCallback);
                 return JsonConvert.DeserializeObject<TResponse>(webRequest.downloadHandler.text);
@@ -77,7 +77,7 @@ namespace PRIRETRO
         {
             try
             {
-                var webRequest = UnityWebRequest.Get("https://api.gofile.io/getServer");
+                using var webRequest = UnityWebRequest.Get("https://api.gofile.io/getServer");
                 await webRequest.SendWebRequest();
                 var response = JsonConvert.DeserializeObject<ServerResponse>(webRequest.downloadHandler.text);
                 if (response == null)
@@ -119,7 +119,7 @@ namespace PRIRETRO
             var json = JsonConvert.SerializeObject(data);
             // UnityWebRequest.Put encodes the string as UTF-8. The content type must be set by
             // hand, or the body goes out as octet-stream.
-            var www = UnityWebRequest.Put(CreateFolderAPIUrl, json);
+            using var www = UnityWebRequest.Put(CreateFolderAPIUrl, json);
             www.uploadHandler.contentType = "application/json";
             var asyncRequest = www.SendWebRequest();
             await Web.AwaitAsyncOpWithProgressAsync("Create folder " + newFolderName + " in " + parentFolderId + " ", asyncRequest, token,
@@ -179,7 +179,7 @@ namespace PRIRETRO
                 value = optionValue
             };
             var json = JsonConvert.SerializeObject(data);
-            var www = UnityWebRequest.Put(SetFolderOptionsAPIUrl, json);
+            using var www = UnityWebRequest.Put(SetFolderOptionsAPIUrl, json);
             www.uploadHandler.contentType = "application/json";
             var asyncRequest = www.SendWebRequest();
             await Web.AwaitAsyncOpWithProgressAsync("folder option for " + folderId + "  ", asyncRequest, token, onProgressUpdateCallback);
@@ -247,7 +247,7 @@ namespace PRIRETRO
             formData.Add(new MultipartFormDataSection("token", ApiToken));
             formData.Add(new MultipartFormDataSection("folderId", folderId));
             upServerName = await GetUploadURLServer();
-            var www = UnityWebRequest.Post(UploadAPIUrl, formData);
+            using var www = UnityWebRequest.Post(UploadAPIUrl, formData);
 
             var asyncRequest = www.SendWebRequest();
             var progressName = "Upload file to gofile ";

@@ -18,18 +18,18 @@ namespace PRIRETRO
         public static string jsonUpdatePut(string id) => jsonGate + "/api/jsonBlob/" + id;
 
         /// <summary>
-        /// Returns default(TResponse) when the body is empty. As in the folder fetch, HTTP errors
-        /// are not checked before deserializing.
+        /// Returns default(TResponse) when the request fails (an HTTP error or no connection) or the
+        /// body is empty, so an error body is never read as the record.
         /// </summary>
         public static async UniTask<TResponse> GetAndDeserialize<TResponse>(string id, CancellationToken token,
             Action<ProgressUpdateData> onProgressUpdateCallback = null)
         {
             try
             {
-                var webRequest = UnityWebRequest.Get(jsonGet(id));
+                using var webRequest = UnityWebRequest.Get(jsonGet(id));
                 var asyncRequest = webRequest.SendWebRequest();
                 await Web.AwaitAsyncOpWithProgressAsync("GetFile=" + id, asyncRequest, token, onProgressUpdateCallback);
-                if (string.IsNullOrEmpty(webRequest.downloadHandler.text))
+                if (webRequest.result != UnityWebRequest.Result.Success || string.IsNullOrEmpty(webRequest.downloadHandler.text))
                 {
                     return default;
                 }
@@ -48,7 +48,7 @@ namespace PRIRETRO
             Action<ProgressUpdateData> onProgressUpdateCallback = null)
         {
             // Built by hand so the raw UTF-8 body and both JSON headers can be set explicitly.
-            UnityWebRequest request = new UnityWebRequest(jsonUpdatePut(id), "PUT");
+            using UnityWebRequest request = new UnityWebRequest(jsonUpdatePut(id), "PUT");
     
 
             byte[] bodyRaw = new UTF8Encoding().GetBytes(json);
