@@ -55,22 +55,19 @@ namespace PRIRETRO
                 _skipModeDmPassive.State
                     .ForEachAwaitAsync(x => SkipDialogueOptionChanged(x), cancellationToken: this.GetCancellationTokenOnDestroy())
                     .Forget();
-            }
 
-            // Applies the current state at once, since the stream loop only reacts to later
-            // changes.
-            if (_skipModeDmPassive != null)
+                // Applies the current state at once, since the stream loop only reacts to later
+                // changes.
                 SkipDialogueOptionChanged(_skipModeDmPassive.State);
+            }
 
             if (_autoModeDmPassive != null)
             {
                 _autoModeDmPassive.State.ForEachAwaitAsync(x => AutoDialogueOptionChanged(x),
                         cancellationToken: this.GetCancellationTokenOnDestroy())
                     .Forget();
-            }
-
-            if (_autoModeDmPassive != null)
                 AutoDialogueOptionChanged(_autoModeDmPassive.State);
+            }
             
 
             // Sets the history toggle to match the view's state at start.
