@@ -51,15 +51,15 @@ namespace PRIRETRO
       _viewMono.StateChanged -= StateChanged;
     }
 
-    private void StateChanged(ViewState? arg1, ViewState arg2)
+    private void StateChanged(ViewState? previousState, ViewState state)
     {
       // Opening starts the sway loop. Closed finishes the tweens and resets the portrait's scale and
       // rotation, so the next opening starts from rest.
-      if (arg2 == ViewState.Opening)
+      if (state == ViewState.Opening)
       {
         FireAnimation().Forget();
       }
-      else if (arg2 == ViewState.Closed)
+      else if (state == ViewState.Closed)
       {
         cardTweenerR?.Complete();
         cardTweenerR = null;
@@ -92,10 +92,10 @@ namespace PRIRETRO
         bool complete = false;
         // Only the rotation tween advances the loop. The scale tweens use the same duration, so
         // they end at about the same time.
-        cardTweenerR.onComplete -= LOL;
-        cardTweenerR.onComplete += LOL;
+        cardTweenerR.onComplete -= OnRotationComplete;
+        cardTweenerR.onComplete += OnRotationComplete;
 
-        void LOL()
+        void OnRotationComplete()
         {
           lastOn = !lastOn;
           complete = true;
@@ -114,7 +114,7 @@ namespace PRIRETRO
       // swings between them. Scale reaches 1.06 on the first pass and stays there.
       cardTweenerR = characterImage.transform
                                    .DOLocalRotate(
-                                     on ? new UnityEngine.Vector3(0, 0, 2 * -1) : new UnityEngine.Vector3(0, 0, 2), tweenSpeed).SetLink(gameObject);
+                                     on ? new UnityEngine.Vector3(0, 0, -2) : new UnityEngine.Vector3(0, 0, 2), tweenSpeed).SetLink(gameObject);
       cardTweenerSX = characterImage.transform.DOScaleX(1.06f, tweenSpeed).SetLink(gameObject);
       cardTweenerSY = characterImage.transform.DOScaleY(1.06f, tweenSpeed).SetLink(gameObject);
     }

@@ -17,14 +17,14 @@ namespace PRIRETRO
         {
             // No sentence on screen (before the first line) saves an empty object; a line without
             // a speaker saves a null speaker id.
-            var dialogueSentenceNotNull = _chatPlaceSaveMono.GetOriginalSentence();
-            if (dialogueSentenceNotNull == null) return new JObject();
+            var sentence = _chatPlaceSaveMono.GetOriginalSentence();
+            if (sentence == null) return new JObject();
             
             return new JObject
             {
-                new JProperty("chatSpeakerId", dialogueSentenceNotNull.GetSource()?.GetID()),
-                new JProperty("chatSentenceType", dialogueSentenceNotNull.GetType().Name),
-                new JProperty("chatDialogueLine", dialogueSentenceNotNull.GetInitialText())
+                new JProperty("chatSpeakerId", sentence.GetSource()?.GetID()),
+                new JProperty("chatSentenceType", sentence.GetType().Name),
+                new JProperty("chatDialogueLine", sentence.GetInitialText())
             };
         }
 

@@ -119,14 +119,14 @@ namespace PRIRETRO
         /// While the view is open, it blocks dialogue from continuing under the key "ChoiceScreen".
         /// The add and remove calls must use the same key.
         /// </summary>
-        void ViewStateChanged(ViewState? viewState1, ViewState viewState)
+        void ViewStateChanged(ViewState? previousState, ViewState state)
         {
-            if (viewState == ViewState.OPEN)
+            if (state == ViewState.OPEN)
             {
                 _inkBasedDialogueManager.ContinueBlocker?.AddModifier(_choiceScreen);
             }
 
-            if (viewState == ViewState.CLOSED)
+            if (state == ViewState.CLOSED)
             {
                 _inkBasedDialogueManager.ContinueBlocker?.RemoveModifier(_choiceScreen);
             }

@@ -5,9 +5,9 @@ using UnityEngine;
 
 namespace PRIRETRO
 {
-    public class EndScreenInstructionhandler : InstructionWareBase
+    public class EndScreenInstructionWare : InstructionWareBase
     {
-        public EndScreenInstructionhandler(CommandManager commandManager) : base(commandManager)
+        public EndScreenInstructionWare(CommandManager commandManager) : base(commandManager)
         {
         }
 

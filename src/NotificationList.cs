@@ -19,35 +19,35 @@ namespace PRIRETRO
             m_NameLabel = visualElement.Q<Label>("title");
         }
 
-        public void Set(string characterData)
+        public void Set(string title)
         {
-            m_NameLabel.text = characterData;
+            m_NameLabel.text = title;
         }
     }
 
     public class NotificationListViewController
     {
         VisualTreeAsset m_ListEntryTemplate;
-        ListView m_CharacterList;
-        Label m_CharNameLabel;
+        ListView m_NotificationList;
+        Label m_TitleLabel;
         VisualElement m_CharPortrait;
 
-        public void InitializeCharacterList(VisualElement root, VisualTreeAsset listElementTemplate)
+        public void InitializeNotificationList(VisualElement root, VisualTreeAsset listElementTemplate)
         {
             m_ListEntryTemplate = listElementTemplate;
             // These names must match the element names in the UXML. Q returns null when nothing
             // matches.
-            m_CharacterList = root.Q<ListView>("character-list");
-            m_CharNameLabel = root.Q<Label>("title");
+            m_NotificationList = root.Q<ListView>("character-list");
+            m_TitleLabel = root.Q<Label>("title");
 
-            FillCharacterList();
+            FillNotificationList();
         }
 
-        void FillCharacterList()
+        void FillNotificationList()
         {
             // Each row is cloned from the template. Its controller is stored in userData so it
             // stays attached to that row element.
-            m_CharacterList.makeItem = () =>
+            m_NotificationList.makeItem = () =>
             {
                 var newListEntry = m_ListEntryTemplate.Instantiate();
                 var newListEntryLogic = new NotificationListEntryController();
@@ -58,15 +58,15 @@ namespace PRIRETRO
             };
 
             // Every row is a fixed 45 pixels tall.
-            m_CharacterList.fixedItemHeight = 45;
+            m_NotificationList.fixedItemHeight = 45;
         }
 
         void Add(VisualElement visualElement)
         {
-            m_CharacterList.Add(visualElement);
+            m_NotificationList.Add(visualElement);
         }
 
-        void OnCharacterSelected(IEnumerable<object> selectedItems)
+        void OnNotificationSelected(IEnumerable<object> selectedItems)
         {
             Debug.Log(selectedItems);
         }

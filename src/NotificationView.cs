@@ -14,7 +14,7 @@ namespace PRIRETRO
         {
             var uiDocument = GetComponent<UIDocument>();
             var logic = new NotificationListViewController();
-            logic.InitializeCharacterList(uiDocument.rootVisualElement, m_ListEntryTemplate);
+            logic.InitializeNotificationList(uiDocument.rootVisualElement, m_ListEntryTemplate);
         }
     }
 }

@@ -101,9 +101,9 @@ namespace PRIRETRO
 		/// Each special-button click counts as an F2 press and sets special. More than 9 counted
 		/// presses with special set turn on cheat mode.
 		/// </summary>
-		public void HandleCheatKey(bool fromSpecical = false)
+		public void HandleCheatKey(bool fromSpecial = false)
 		{
-			if (!Keyboard.current.f2Key.wasPressedThisFrame && !fromSpecical)
+			if (!Keyboard.current.f2Key.wasPressedThisFrame && !fromSpecial)
 			{
 				// A pause longer than clickdelay resets the whole sequence, Q/W/E flags included.
 				if (mainKeyClicked > 0 && !IsWithinDelay())
@@ -124,7 +124,7 @@ namespace PRIRETRO
 				return;
 			}
 
-			if (fromSpecical)
+			if (fromSpecial)
 				special = true;
 			mainKeyClicked++;
 

@@ -62,11 +62,11 @@ namespace PRIRETRO
 			ViewMono.StateChanged             -= ViewStateChanged;
 		}
 
-		void ViewStateChanged(ViewState? arg1, ViewState arg2)
+		void ViewStateChanged(ViewState? previousState, ViewState state)
 		{
 			// Only the transition into Open triggers a rebuild; closing or other states leave the
 			// cards as they are.
-			if (arg2 == ViewState.Open) RefreshList();
+			if (state == ViewState.Open) RefreshList();
 		}
 
 		void RelationUpdated(RelationUpdate relationUpdate)
@@ -164,16 +164,16 @@ namespace PRIRETRO
 		/// </summary>
 		public void StartMeet(ICharacter character)
 		{
-			var dmPassive = _inkBasedDialogueManager.DmPassives.GetOfType<Dialogue.SkipModeDmPassive>();
-			if (dmPassive != null)
+			var skipPassive = _inkBasedDialogueManager.DmPassives.GetOfType<Dialogue.SkipModeDmPassive>();
+			if (skipPassive != null)
 			{
-				dmPassive.State.Value = false;
+				skipPassive.State.Value = false;
 			}
 
-			var dm = _inkBasedDialogueManager.DmPassives.GetOfType<Dialogue.AutoModeDmPassive>();
-			if (dm != null)
+			var autoPassive = _inkBasedDialogueManager.DmPassives.GetOfType<Dialogue.AutoModeDmPassive>();
+			if (autoPassive != null)
 			{
-				dm.State.Value = false;
+				autoPassive.State.Value = false;
 			}
 
 			_cardMeetingPanel.SetMeetData(character);

@@ -66,11 +66,11 @@ namespace PRIRETRO
 			}
 
 			var relation = GetRelationByCharacter(character);
-			var alsoUpdated = false;
+			var alreadyMet = false;
 
 			if (relation != null)
 			{
-				alsoUpdated = relation.Meet;
+				alreadyMet = relation.Meet;
 			}
 			else
 			{
@@ -78,7 +78,7 @@ namespace PRIRETRO
 			}
 
 			relation.Meet = true;
-			if (!alsoUpdated)
+			if (!alreadyMet)
 			{
 				ThisFrameMeetCharacters.Add(character);
 				UpdateRelation(relation, "Meet");

@@ -94,7 +94,7 @@ namespace PRIRETRO
 
         [Space]
         [Inject]
-        SavingManager _savingManger;
+        SavingManager _savingManager;
 
         [Inject]
         SceneSystem _sceneSystem;
@@ -298,11 +298,11 @@ namespace PRIRETRO
                 case SaveLoadUIMode.SAVE:
                     // In save mode the empty "new save" slot is created after awaiting the list,
                     // and only when saving is allowed.
-                    dataList = await _savingManger.GetAllCacheOrRefreshSaveFileSlotsOverFramesAsync(GroupTypeTabTitleStringToSaveType(tab.Title));
+                    dataList = await _savingManager.GetAllCacheOrRefreshSaveFileSlotsOverFramesAsync(GroupTypeTabTitleStringToSaveType(tab.Title));
                     if (_savingAllowed) CreateAndAddEmptySlot().BlinkAsync(sec: 4).Forget();
                     break;
                 case SaveLoadUIMode.LOAD:
-                    dataList = await _savingManger.GetAllCacheOrRefreshSaveFileSlotsOverFramesAsync(GroupTypeTabTitleStringToSaveType(tab.Title));
+                    dataList = await _savingManager.GetAllCacheOrRefreshSaveFileSlotsOverFramesAsync(GroupTypeTabTitleStringToSaveType(tab.Title));
                     break;
             }
 
@@ -348,7 +348,7 @@ namespace PRIRETRO
 
         public void ToggleActiveSlotsTypeLabel(bool v)
         {
-            _activeSlots.ForEach(e => e.ToogleTypeLabel(v));
+            _activeSlots.ForEach(e => e.ToggleTypeLabel(v));
         }
 
         /// <summary>
@@ -404,7 +404,7 @@ namespace PRIRETRO
 
         public void OpenSaveFolder()
         {
-            ExplorerEx.OpenInExplorer(_savingManger.GetRootSaveDirectoryPath());
+            ExplorerEx.OpenInExplorer(_savingManager.GetRootSaveDirectoryPath());
         }
 
         /// <summary>
@@ -426,7 +426,7 @@ namespace PRIRETRO
         {
             // Only one manual save per opening of save mode.
             if (_savedOnCurrentSaveModeOpen) return false;
-            return _savingManger.CanManualSave().Success;
+            return _savingManager.CanManualSave().Success;
         }
 
         private async UniTask ExistingSlotWithSaveClickedAsync(SaveSlotItemUI slot)
@@ -445,11 +445,11 @@ namespace PRIRETRO
                 case SaveLoadUIMode.LOAD:
                     // The restore runs as part of the scene transition, so the game state is
                     // loaded while MainScene replaces the current scene.
-                    var obj = new LoadAction(async () =>
+                    var loadAction = new LoadAction(async () =>
                     {
-                        await _savingManger.RestoreGameStateFromSaveSlotAsync(slot.SaveSlotRuntimeData.Value);
+                        await _savingManager.RestoreGameStateFromSaveSlotAsync(slot.SaveSlotRuntimeData.Value);
                     }, "Loading save...");
-                    await _sceneSystem.TransitionSceneAsync("MainScene", LoadSceneMode.Single, null, obj);
+                    await _sceneSystem.TransitionSceneAsync("MainScene", LoadSceneMode.Single, null, loadAction);
                     break;
             }
         }
@@ -466,7 +466,7 @@ namespace PRIRETRO
             _ctsProcessing = _ctsProcessing.RefreshEx();
 
             SendFeedback("Loading...").Forget();
-            await _savingManger.RestoreGameStateFromSaveSlotAsync(slot.SaveSlotRuntimeData.Value);
+            await _savingManager.RestoreGameStateFromSaveSlotAsync(slot.SaveSlotRuntimeData.Value);
             SendFeedback("Loaded!").Forget();
 
             _ctsProcessing = null;
@@ -493,7 +493,7 @@ namespace PRIRETRO
 
             SendFeedback("Saving...").Forget();
 
-            var result = await _savingManger.SaveAsync(new RequestSaveArgs { SaveType = nameof(SaveType.MANUAL), slotName = _savingManger.GetDefaultNewSlotNameWithExtra(extra: "MANUAL") });
+            var result = await _savingManager.SaveAsync(new RequestSaveArgs { SaveType = nameof(SaveType.MANUAL), slotName = _savingManager.GetDefaultNewSlotNameWithExtra(extra: "MANUAL") });
             if (result is OKResult<SaveSlotRuntimeData> okResult)
             {
                 SendFeedback("Saved!").Forget();

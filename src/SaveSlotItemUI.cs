@@ -136,7 +136,7 @@ namespace PRIRETRO
             }
 
             differenceTimeTMP.SetText(
-                FormatedTimeDifference(saveSlotRuntimeData.DateTimeLocal));
+                FormattedTimeDifference(saveSlotRuntimeData.DateTimeLocal));
             saveTypeTMP.SetText(saveSlotRuntimeData.SaveType);
         }
 
@@ -181,7 +181,7 @@ namespace PRIRETRO
         /// Rounded to whole units: 90 seconds gives "2m", 36 hours "2d". A save time in the future
         /// gives a negative seconds value.
         /// </summary>
-        string FormatedTimeDifference(DateTime dateTimeLocal)
+        string FormattedTimeDifference(DateTime dateTimeLocal)
         {
             DateTime a = dateTimeLocal; // Время первого события
             TimeSpan timeDifference = DateTime.Now - a;
@@ -208,7 +208,7 @@ namespace PRIRETRO
             return result;
         }
 
-        public void ToogleTypeLabel(bool v)
+        public void ToggleTypeLabel(bool v)
         {
             saveTypeGO.SetActive(v);
         }

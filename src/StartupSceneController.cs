@@ -86,9 +86,9 @@ namespace PRIRETRO
         {
             if (current == null) return;
 
-            var cv = current.ViewMono.CurrentState;
+            var state = current.ViewMono.CurrentState;
             // Escape is only taken while the view is opening or open, not while it closes.
-            if (cv == ViewState.Opened || cv == ViewState.Opening)
+            if (state == ViewState.Opened || state == ViewState.Opening)
             {
                 if (Keyboard.current.escapeKey.wasPressedThisFrame)
                 {

@@ -195,7 +195,7 @@ namespace PRIRETRO
                         progress.Report(progressString);
                     }
                 }),
-                new Action<bool, UserReport>((success, br2) =>
+                new Action<bool, UserReport>((success, _) =>
                 {
                     succ = success;
                     CurrentUserReport = null;

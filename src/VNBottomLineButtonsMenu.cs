@@ -158,7 +158,7 @@ namespace PRIRETRO
             RefreshHistoryButtonUI(null, historyView.CurrentState);
         }
 
-        private void RefreshHistoryButtonUI(ViewState? viewState1, ViewState state)
+        private void RefreshHistoryButtonUI(ViewState? previousState, ViewState state)
         {
             if (historyView.IsOpened())
             {
