@@ -63,7 +63,7 @@ namespace PRIRETRO
             }
             
             var settings = GameObject.FindObjectOfType<SceneContext>()?.Container.TryResolve<InkManagerSettings>();
-            if ((settings == null))
+            if (settings == null)
             {
                 Debug.LogWarning("Did not find ink manager settings");
                 return;

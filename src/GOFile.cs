@@ -8,7 +8,6 @@ using Debug = UnityEngine.Debug;
 using Random = UnityEngine.Random;
 using System.Collections.Generic;
 using System.IO;
-using Cysharp.Threading.Tasks;
 using Newtonsoft.Json;
 
 namespace PRIRETRO
@@ -131,8 +130,7 @@ namespace PRIRETRO
             }
 
             Debug.Log("create folder complete!" + www.downloadHandler.text);
-            var sd = JsonConvert.DeserializeObject<CreateFolderResponse>(www.downloadHandler.text);
-            return sd;
+            return JsonConvert.DeserializeObject<CreateFolderResponse>(www.downloadHandler.text);
         }
 
         /// <summary>
@@ -230,10 +228,7 @@ namespace PRIRETRO
             // The argument order (name, data) matches the MultipartFormFileSection constructor
             // that takes a file name and bytes.
             formData.Add(new MultipartFormFileSection(fileName, bytes));
-            var result= await PostUploadCore<TResponse>(formData, folderId, token, onProgressUpdateCallback);
-            
-            bytes = null;
-            return result;
+            return await PostUploadCore<TResponse>(formData, folderId, token, onProgressUpdateCallback);
         }
         
         /// <summary>

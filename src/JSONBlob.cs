@@ -52,7 +52,7 @@ namespace PRIRETRO
     
 
             byte[] bodyRaw = new UTF8Encoding().GetBytes(json);
-            request.uploadHandler = (UploadHandler) new UploadHandlerRaw(bodyRaw);
+            request.uploadHandler = new UploadHandlerRaw(bodyRaw);
             request.SetRequestHeader("Content-Type", "application/json");
             request.SetRequestHeader("Accept", "application/json");
             var asyncRequest = request.SendWebRequest();

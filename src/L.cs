@@ -29,7 +29,7 @@ namespace PRIRETRO
         {
             if (string.IsNullOrEmpty(str))
             {
-                og($"String empty ");
+                og("String empty ");
                 return true;
             }
             else return false;

@@ -21,7 +21,7 @@ namespace PRIRETRO
             // Top-level quests are saved as a tree; child tasks nest under "childTasks" only when
             // present.
             return new JObject(
-                new JProperty("tasks", CaptureTasksToJArray(new List<TaskBaseRuntime>(_questManager.runtimeQuests.Values.ToList<TaskBaseRuntime>()))));
+                new JProperty("tasks", CaptureTasksToJArray(_questManager.runtimeQuests.Values.ToList<TaskBaseRuntime>())));
         }
 
         public JArray CaptureTasksToJArray(List<TaskBaseRuntime> tasks)

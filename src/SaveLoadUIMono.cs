@@ -537,8 +537,7 @@ namespace PRIRETRO
             var item = _poolManager.GetOrCreate(slotPrefab);
             item.transform.SetParent(slotContent, false);
             var v3 = item.transform.localPosition;
-            v3 = new Vector3(v3.x, v3.y, 0);
-            item.transform.localPosition = v3;
+            item.transform.localPosition = new Vector3(v3.x, v3.y, 0);
             item.transform.localScale = new Vector3(1, 1, 1);
             var component = item.GetComponent<SaveSlotItemUI>();
             // Every new slot begins empty; callers fill it with SetInfo when data exists.

@@ -183,8 +183,7 @@ namespace PRIRETRO
         /// </summary>
         string FormattedTimeDifference(DateTime dateTimeLocal)
         {
-            DateTime a = dateTimeLocal; // Время первого события
-            TimeSpan timeDifference = DateTime.Now - a;
+            TimeSpan timeDifference = DateTime.Now - dateTimeLocal;
             
             string result;
             

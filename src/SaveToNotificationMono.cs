@@ -119,7 +119,7 @@ namespace PRIRETRO
         {
             if (_notificationBaseView != null && _saveNotification != null && _notificationBaseView.ViewMono.CurrentState == ViewState.Showing)
             {
-                _saveNotification.Title = $"Saved!";
+                _saveNotification.Title = "Saved!";
                 _notificationSystem.UpdateNotificationViewsByNotification(_saveNotification);
             }
             else

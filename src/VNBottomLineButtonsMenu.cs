@@ -139,7 +139,7 @@ namespace PRIRETRO
         {
             var passive = _inkBasedDialogueManager.DmPassives.GetOfType<SkipModeDmPassive>();
 
-            if (passive != null) _inkBasedDialogueManager.DmPassives.GetOfType<SkipModeDmPassive>().Switch();
+            if (passive != null) passive.Switch();
         }
 
         public void HistoryButtonPressed()

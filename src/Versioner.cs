@@ -26,8 +26,7 @@ namespace PRIRETRO
                     return false;
                 }
 
-                var isAppOrLower = IsAppOrLowerVersion(latestVersion.version);
-                return isAppOrLower is true;
+                return IsAppOrLowerVersion(latestVersion.version) is true;
             }
             catch (Exception ex)
             {
