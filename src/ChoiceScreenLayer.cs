@@ -121,12 +121,12 @@ namespace PRIRETRO
         /// </summary>
         void ViewStateChanged(ViewState? previousState, ViewState state)
         {
-            if (state == ViewState.OPEN)
+            if (state == ViewState.Opened)
             {
                 _inkBasedDialogueManager.ContinueBlocker?.AddModifier(_choiceScreen);
             }
 
-            if (state == ViewState.CLOSED)
+            if (state == ViewState.Closed)
             {
                 _inkBasedDialogueManager.ContinueBlocker?.RemoveModifier(_choiceScreen);
             }

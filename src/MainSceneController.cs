@@ -123,7 +123,7 @@ namespace PRIRETRO
             if (Keyboard.current.nKey.wasReleasedThisFrame)
             {
                 // The first press pushes a new notification. Later presses step it along: Closed
-                // opens instantly, Open starts an animated close, and Closing finishes instantly.
+                // opens instantly, Opened starts an animated close, and Closing finishes instantly.
                 // Any other state is ignored.
                 if (_testNotificationView == null)
                 {
@@ -141,7 +141,7 @@ namespace PRIRETRO
                     {
                         _testNotificationView.ViewMono.OpenInstantly();
                     }
-                    else if (_testNotificationView.ViewMono.CurrentState == ViewState.Open)
+                    else if (_testNotificationView.ViewMono.CurrentState == ViewState.Opened)
                     {
                         _testNotificationView.ViewMono.CloseAsync().Forget();
                     }
@@ -173,7 +173,7 @@ namespace PRIRETRO
                     {
                         _testNotificationView.ViewMono.OpenInstantly();
                     }
-                    else if (_testNotificationView.ViewMono.CurrentState == ViewState.Open)
+                    else if (_testNotificationView.ViewMono.CurrentState == ViewState.Opened)
                     {
                         _testNotificationView.ViewMono.CloseAsync().Forget();
                     }

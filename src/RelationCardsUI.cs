@@ -51,7 +51,7 @@ namespace PRIRETRO
 			_relationsManager.RelationUpdated += RelationUpdated;
 			ViewMono.StateChanged             += ViewStateChanged;
 
-			// Start only clears the list; cards are built the first time the view reports Open or
+			// Start only clears the list; cards are built the first time the view reports Opened or
 			// a relation changes.
 			CleanList();
 		}
@@ -64,9 +64,9 @@ namespace PRIRETRO
 
 		void ViewStateChanged(ViewState? previousState, ViewState state)
 		{
-			// Only the transition into Open triggers a rebuild; closing or other states leave the
+			// Only the transition into Opened triggers a rebuild; closing or other states leave the
 			// cards as they are.
-			if (state == ViewState.Open) RefreshList();
+			if (state == ViewState.Opened) RefreshList();
 		}
 
 		void RelationUpdated(RelationUpdate relationUpdate)

@@ -84,7 +84,7 @@ namespace PRIRETRO
         {
             // The Saving notice is reused only while its view is still showing; if it has already
             // closed, a fresh notice is pushed instead.
-            if(_notificationBaseView != null && _saveNotification != null && _notificationBaseView.ViewMono.CurrentState == ViewState.Showing)
+            if(_notificationBaseView != null && _saveNotification != null && _notificationBaseView.ViewMono.CurrentState == ViewState.Opened)
             {
                 if(error != null)
                 {
@@ -117,7 +117,7 @@ namespace PRIRETRO
         /// </summary>
         private async UniTask PostSaveDelay()
         {
-            if (_notificationBaseView != null && _saveNotification != null && _notificationBaseView.ViewMono.CurrentState == ViewState.Showing)
+            if (_notificationBaseView != null && _saveNotification != null && _notificationBaseView.ViewMono.CurrentState == ViewState.Opened)
             {
                 _saveNotification.Title = "Saved!";
                 _notificationSystem.UpdateNotificationViewsByNotification(_saveNotification);

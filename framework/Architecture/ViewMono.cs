@@ -10,11 +10,7 @@ namespace Architecture
         Opening,
         Opened,
         Closing,
-        Closed,
-        Open = Opened,
-        OPEN = Opened,
-        Showing = Opened,
-        CLOSED = Closed
+        Closed
     }
 
     // A view fades its alpha over animationSeconds. Closing hides it (IsVisible false) but never
