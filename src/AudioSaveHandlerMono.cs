@@ -51,7 +51,7 @@ namespace PRIRETRO
 
         public void RestoreFromJToken(JToken state)
         {
-            if (state is not JObject asJobject)
+            if (state is not JObject)
             {
                 Debug.Log(GetType().Name + "loaded token is null");
                 return;

@@ -23,7 +23,7 @@ namespace PRIRETRO
 
         public void RestoreFromJToken(JToken state)
         {
-            if (state is not JObject asJObject)
+            if (state is not JObject)
             {
                 return;
             }

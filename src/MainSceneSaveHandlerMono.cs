@@ -58,7 +58,7 @@ namespace PRIRETRO
                 }
             }
 
-            if (state is not JObject asJObject)
+            if (state is not JObject)
             {
                 Debug.Log("loaded StorySaveHandlerMono token is null");
                 return;

@@ -36,7 +36,7 @@ namespace PRIRETRO
         {
             // An empty object is skipped, leaving current overrides in place instead of clearing
             // them.
-            if (state is not JObject asJObject || !state.HasValues)
+            if (state is not JObject || !state.HasValues)
             {
                 Debug.Log(GetType().Name + "loaded token is null");
                 return;

@@ -50,7 +50,7 @@ namespace PRIRETRO
 
         public void RestoreFromJToken(JToken state)
         {
-            if (state is not JObject asJObject)
+            if (state is not JObject)
             {
                 Debug.Log(GetType().Name + "loaded token is null");
                 return;
