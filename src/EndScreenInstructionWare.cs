@@ -5,9 +5,9 @@ using UnityEngine;
 
 namespace PRIRETRO
 {
-    public class EndScreenInstructionWare : InstructionWareBase
+    public class EndScreenInstructionhandler : InstructionWareBase
     {
-        public EndScreenInstructionWare(CommandManager commandManager) : base(commandManager)
+        public EndScreenInstructionhandler(CommandManager commandManager) : base(commandManager)
         {
         }
 

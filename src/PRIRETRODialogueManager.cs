@@ -23,7 +23,7 @@ namespace PRIRETRO
         {
             base.Initialize();
             InstructionWareCoordinator.AddWare(new RelationInstructionWare(CommandManager));
-            InstructionWareCoordinator.AddWare(new EndScreenInstructionWare(CommandManager));
+            InstructionWareCoordinator.AddWare(new EndScreenInstructionhandler(CommandManager));
             InstructionWareCoordinator.AddWare(new NameOverrideWare(CommandManager));
         }
     }
